@@ -1,0 +1,19 @@
+using System.Net.NetworkInformation;
+using Oracle.ManagedDataAccess.Client;
+using System.Net.Sockets;
+using System.Security.Policy;
+using tranplus;
+
+namespace spanmargin
+{
+    public partial class exchangemargin : BLL.BllDisposable
+    {
+        /// <summary>
+        /// Does no setup of its own; only the implicit base constructor runs.
+        /// </summary>
+        public exchangemargin()
+        {
+
+        }
+    }
+}
