@@ -9,15 +9,13 @@ using System.Net.NetworkInformation;
 using Ldcommon;
 
 using BLL;
-using OBDataaccess;
-using initconnect;
 using System.Diagnostics;
 using System.Reflection;
 using Oracle.ManagedDataAccess.Client;
 
 namespace spanmargin
 {
-    public class exchangemargin : BllDisposable
+    public partial class exchangemargin : BllDisposable
     {
         public bool Saveexchangespandebit(ldclasslibrary loLdcommon, int tnDatasessionid, string tcFilepath,
                                   string tcSeriescode, string tcSeriestag, string tcExchcode,

@@ -64,7 +64,7 @@ namespace spanmargin {
 					Convert.ToInt32(ltblSettlementmaster.Rows[0]["Yearendfrom"]),"",tdTransactiondate,false) != 1) 
 				{ return false; }
 
-				lnSettno = Convert.ToInt32(ltblSettlementmaster.Rows[0]["SETTNO"]); ltblSettlementmaster.Clear();
+				lnSettno = Convert.ToInt32(ltblSettlementmaster.Rows[0]["SETTLMENTNO"]); ltblSettlementmaster.Clear();
 				ltblSettlementmaster = loLdAddon.getSettlementmaster(tnDatasessionid, 5, tcExchangecode, tcBooktypecode, lnSettno, tdTransactiondate, loLdcommon);
 				if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") {
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }

@@ -2,7 +2,6 @@ using System.Net.NetworkInformation;
 using Oracle.ManagedDataAccess.Client;
 using System.Net.Sockets;
 using System.Security.Policy;
-using tranplus;
 
 namespace spanmargin
 {
