@@ -341,7 +341,7 @@ namespace spanmargin
 
                 // Quotes in the exchange and book type codes are doubled because both are spliced
                 // into the filter text. tnVallan is an int, so it needs no escaping.
-                tmpclfilepositiontable = loPCommon.cashplusfonetoutstandingposition(io, tcFirmnumber, tcAssettype, tcMarkettypecode, tcInstrumentname, tcScripcode, tcOptiontype, tcCallorput, " instrumentmaster.exchangecode='" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "' and instrumentmaster.booktypecode='" + (tcBooktypecode ?? string.Empty).Replace("'", "''") + "' and outstandingposition.VALLAN='" + tnVallan + "' ", loLdcommon, tcAssetcode, true, false, false);
+                tmpclfilepositiontable = loPCommon.cashplusfonetoutstandingposition(io, tcFirmnumber, tcAssettype, tcMarkettypecode, tcInstrumentname, tcScripcode, tcOptiontype, tcCallorput, " WHERE instrumentmaster.exchangecode='" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "' and instrumentmaster.booktypecode='" + (tcBooktypecode ?? string.Empty).Replace("'", "''") + "' and outstandingposition.VALLAN='" + tnVallan + "' ", loLdcommon, tcAssetcode, true, false, false);
 
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
@@ -649,48 +649,47 @@ namespace spanmargin
 
                     if (tnScripvarmargin == 1)
                     {
+                        lcSql += " (select CLICODE,sum(SPTOVAL) SPTOVAL,sum(COLLAMOUNT) COLLAMOUNT,max(COLLCATCODE) COLLCATCODE,max(CURRENCY) CURRENCY,";
+                        lcSql += "max(COLLMARGINMODELCODE) COLLMARGINMODELCODE,max(SCRIPCATEGORYSELECT) SCRIPCATEGORYSELECT,max(BMCHOICE) BMCHOICE,";
+                        lcSql += "max(DELETEFLAG) DELETEFLAG,max(CASH_CLASS) CASH_CLASS from SPANMARGIN.CLIENTCOLLATERAL";
+                        lcSql = lcSql + " where FIRMNUMBER='" + loLdcommon.gcFirmnumber + "'";
                         lcSql += "";
                         lcSql += "";
                         lcSql += "";
-                        lcSql = lcSql + "" + loLdcommon.gcFirmnumber + "";
+                        // Dates are spliced as dd-MMM-yyyy text and read back with the Oracle mask
+                        // 'DD-MON-YYYY'.
+                        lcSql = lcSql + " and VALUATIONDATE<to_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY')+1";
+                        lcSql = lcSql + " and (VALUATIONDATE>=to_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY')";
                         lcSql += "";
                         lcSql += "";
-                        lcSql += "";
-                        // "DD-MON-YYYY" is an Oracle format mask. In .NET only the YYYY and the
-                        // MON literal letters are not format specifiers, so the text produced is
-                        // not an Oracle-style date.
-                        lcSql = lcSql + "" + tdTransactiondate.ToString("DD-MON-YYYY") + "";
-                        lcSql = lcSql + "" + tdTransactiondate.ToString("DD-MON-YYYY") + "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql = lcSql + "" + prevvalmargindate.ToString("DD-MON-YYYY") + "";
+                        lcSql = lcSql + " or VALUATIONDATE>=to_date('" + prevvalmargindate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY'))";
                         lcSql += "";
                         lcSql += "";
                     }
                     else
                     {
+                        lcSql += " (select CLICODE,sum(SPTOVAL) SPTOVAL,sum(COLLAMOUNT) COLLAMOUNT,max(COLLCATCODE) COLLCATCODE,max(CURRENCY) CURRENCY,";
+                        lcSql += "max(COLLMARGINMODELCODE) COLLMARGINMODELCODE,max(SCRIPCATEGORYSELECT) SCRIPCATEGORYSELECT,max(BMCHOICE) BMCHOICE,";
+                        lcSql += "max(DELETEFLAG) DELETEFLAG,max(CASH_CLASS) CASH_CLASS from SPANMARGIN.CLIENTCOLLATERAL";
+                        lcSql = lcSql + " where FIRMNUMBER='" + loLdcommon.gcFirmnumber + "'";
                         lcSql += "";
                         lcSql += "";
                         lcSql += "";
-                        lcSql = lcSql + "" + loLdcommon.gcFirmnumber + "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql = lcSql + "" + tdTransactiondate.ToString("DD-MON-YYYY") + "";
-                        lcSql = lcSql + "" + tdTransactiondate.ToString("DD-MON-YYYY") + "";
+                        lcSql = lcSql + " and VALUATIONDATE>=to_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY')";
+                        lcSql = lcSql + " and VALUATIONDATE<to_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY')+1";
                         lcSql += "";
                         lcSql += "";
                     }
 
+                    lcSql += " and nvl(DELETEFLAG,'N')<>'Y'";
                     lcSql += "";
                     lcSql += "";
                     lcSql += "";
                     lcSql += "";
-                    lcSql += "";
-                    lcSql = lcSql + "" + loLdcommon.gcFirmnumber + "";
-                    lcSql = lcSql + "" + tdTransactiondate.ToString("DD-MON-YYYY") + "";
-                    lcSql += "";
-                    lcSql = lcSql + "" + tdTransactiondate.ToString("DD-MON-YYYY") + "";
+                    lcSql = lcSql + " and (FIRMNUMBER='" + loLdcommon.gcFirmnumber + "'";
+                    lcSql = lcSql + " and VALUATIONDATE>=to_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY')";
+                    lcSql += " and VALUATIONDATE<";
+                    lcSql = lcSql + "to_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY')+1";
                     lcSql += "";
                     lcSql += "";
                     lcSql += "";
@@ -700,7 +699,7 @@ namespace spanmargin
                         lcSql += "";
                         lcSql += "";
                         lcSql += "";
-                        lcSql = lcSql + "" + loLdcommon.gcFirmnumber + "";
+                        lcSql = lcSql + " or FIRMNUMBER='" + loLdcommon.gcFirmnumber + "'";
                         lcSql += "";
                         lcSql += "";
                         lcSql += "";
@@ -711,16 +710,16 @@ namespace spanmargin
                         lcSql += "";
                         lcSql += "";
                         lcSql += "";
-                        lcSql = lcSql + "" + prevvalmargindate.ToString("DD-MON-YYYY") + "";
+                        lcSql = lcSql + " and VALUATIONDATE>=to_date('" + prevvalmargindate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY'))";
                         lcSql += "";
                         lcSql += "";
                     }
                     else
                     {
+                        lcSql += ")";
                         lcSql += "";
                         lcSql += "";
-                        lcSql += "";
-                        lcSql = lcSql + "" + loLdcommon.gcFirmnumber + "";
+                        lcSql = lcSql + " and FIRMNUMBER='" + loLdcommon.gcFirmnumber + "'";
                         lcSql += "";
                         lcSql += "";
                         lcSql += "";
@@ -739,9 +738,9 @@ namespace spanmargin
                     lcSql += "";
                     lcSql += "";
                     lcSql += "";
-                    lcSql = lcSql + "" + loLdcommon.gcFirmnumber + "";
-                    lcSql = lcSql + "" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "";
-                    lcSql = lcSql + "" + tdTransactiondate.ToString("DD-MON-YYYY") + "";
+                    lcSql = lcSql + " and FIRMNUMBER='" + loLdcommon.gcFirmnumber + "'";
+                    lcSql = lcSql + " and EXCHANGECODE='" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "'";
+                    lcSql = lcSql + " and VALUATIONDATE<to_date('" + tdTransactiondate.ToString("dd-MMM-yyyy") + "','DD-MON-YYYY')+1";
                     lcSql += "";
                     lcSql += "";
                     lcSql += "";
@@ -765,9 +764,10 @@ namespace spanmargin
                     lcSql += "";
                     lcSql += "";
                     lcSql += "";
-                    lcSql += "";
-                    lcSql = lcSql + "" + loLdcommon.gcFirmnumber + "";
-                    lcSql += "";
+                    lcSql += " and CLICODE in (select CLICODE from CLIENTMASTER";
+                    lcSql = lcSql + " where FIRMNUMBER='" + loLdcommon.gcFirmnumber + "')";
+                    lcSql += " group by CLICODE) collc";
+                    lcSql += " group by collc.clicode,CollAmount,CollcatCode,currency,collmarginmodelcode,scripcategoryselect,bmchoice,deleteflag,cash_class";
                     lcSql += "";
                     lcSql += "";
                     lcSql += "";
@@ -783,6 +783,7 @@ namespace spanmargin
 
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                     loReccount = loLdcommon.moDataadapter.Fill(curBenmargins);
+                    curBenmargins.Columns.Add("AVAILBENMARGINS", typeof(double));
                 }
 
                 // The query groups by client, so CLICODE is unique here and Rows.Find returns at
@@ -805,10 +806,10 @@ namespace spanmargin
                 if (tnOnlystorespan == 0)
                 {
                     tcSegmentcode = "";
-                    loCmd.CommandText = "";
-                    loCmd.CommandText += "";
-                    loCmd.CommandText = loCmd.CommandText + "" + tcSegmentcode + "";
-                    loCmd.CommandText = loCmd.CommandText + "" + tcSegmentcode + "";
+                    loCmd.CommandText = "DELETE FROM SPANMARGIN.COLLATERALPOSTING WHERE POSTINGTYPE=40 AND FIRMNUMBER=:tcFirmnumber AND EXCHANGECODE=:tcExchangecode";
+                    loCmd.CommandText += " AND VALLAN IN (:li_Settlementnumber,:tnVallan) AND BOOKTYPECODE=:tcBooktypecode";
+                    loCmd.CommandText = loCmd.CommandText + " AND (SEGMENTCODE='" + tcSegmentcode + "'";
+                    loCmd.CommandText = loCmd.CommandText + " OR nvl(length('" + tcSegmentcode + "'),0)=0)";
                     // The parameters are bound by position in this order. The command text must
                     // list its placeholders in the same order.
                     loCmd.Parameters.Clear();
@@ -819,10 +820,10 @@ namespace spanmargin
                     loCmd.Parameters.Add("", tcBooktypecode);
                     loCmd.ExecuteNonQuery();
 
-                    loCmd.CommandText = "";
-                    loCmd.CommandText += "";
-                    loCmd.CommandText = loCmd.CommandText + "" + tcSegmentcode + "";
-                    loCmd.CommandText = loCmd.CommandText + "" + tcSegmentcode + "";
+                    loCmd.CommandText = "DELETE FROM SPANMARGIN.COLLATERALPOSTING WHERE POSTINGTYPE=41 AND FIRMNUMBER=:tcFirmnumber AND EXCHANGECODE=:tcExchangecode";
+                    loCmd.CommandText += " AND VALLAN IN (:li_Settlementnumber,:tnVallan) AND BOOKTYPECODE=:tcBooktypecode";
+                    loCmd.CommandText = loCmd.CommandText + " AND (SEGMENTCODE='" + tcSegmentcode + "'";
+                    loCmd.CommandText = loCmd.CommandText + " OR nvl(length('" + tcSegmentcode + "'),0)=0)";
                     loCmd.CommandText += "";
                     loCmd.Parameters.Clear();
                     loCmd.Parameters.Add("", loLdcommon.gcFirmnumber);
@@ -832,16 +833,16 @@ namespace spanmargin
                     loCmd.Parameters.Add("", tcBooktypecode);
                     loCmd.ExecuteNonQuery();
 
-                    loCmd.CommandText = "";
-                    loCmd.CommandText += "";
+                    loCmd.CommandText = "DELETE FROM SPANMARGIN.CLIENTSPANMARGIN WHERE FIRMNUMBER=:tcFirmnumber";
+                    loCmd.CommandText += " AND EXCHANGECODE=:tcExchangecode AND CALCDATE=:tdTransactiondate";
                     loCmd.Parameters.Clear();
                     loCmd.Parameters.Add("", loLdcommon.gcFirmnumber);
                     loCmd.Parameters.Add("", tcExchangecode);
                     loCmd.Parameters.Add("", tdTransactiondate);
                     loCmd.ExecuteNonQuery();
 
-                    loCmd.CommandText = "";
-                    loCmd.CommandText += "";
+                    loCmd.CommandText = "DELETE FROM SPANMARGIN.BENEFITMARGIN WHERE FIRMNUMBER=:tcFirmnumber";
+                    loCmd.CommandText += " AND EXCHANGECODE=:tcExchangecode AND CALCDATE=:tdTransactiondate";
                     loCmd.Parameters.Clear();
                     loCmd.Parameters.Add("", loLdcommon.gcFirmnumber);
                     loCmd.Parameters.Add("", tcExchangecode);
@@ -851,8 +852,8 @@ namespace spanmargin
 
                 // This statement runs on every call, including store-only runs, and is keyed on
                 // firm, exchange and transaction date.
-                loCmd.CommandText = "";
-                loCmd.CommandText += "";
+                loCmd.CommandText = "DELETE FROM SPANMARGIN.CLIENTSCRIPSPANMARGIN WHERE FIRMNUMBER=:tcFirmnumber";
+                loCmd.CommandText += " AND EXCHANGECODE=:tcExchangecode AND CALCDATE=:tdTransactiondate";
                 loCmd.Parameters.Clear();
                 loCmd.Parameters.Add("", loLdcommon.gcFirmnumber);
                 loCmd.Parameters.Add("", tcExchangecode);
@@ -940,8 +941,8 @@ namespace spanmargin
                                         }
 
                                         // AVAILBENMARGINS is written into curBenmargins, which the
-                                        // caller receives as tblCollateralused. The query must
-                                        // return that column, or this assignment throws.
+                                        // caller receives as tblCollateralused; the column is added
+                                        // after the benefit query's fill.
                                         curbenberail["AVAILBENMARGINS"] = trueAdjustedbenmargin;
                                         li_Firmnumbercol2.Add(loLdcommon.gcFirmnumber);
                                         li_Exchangecodecol2.Add(tcExchangecode);
@@ -1021,10 +1022,12 @@ namespace spanmargin
                                         // throws if it returns nothing, and that rolls the whole
                                         // run back.
                                         lcSql = " Select MARGINSPANPERCENTAGE,COLLMARGINPERCENTAGESPAN from ";
+                                        lcSql += " SPANMARGIN.COLLMARGINRATE WHERE FIRMNUMBER=:tcFirmnumber ";
                                         lcSql += " and VARMARGINPERCENTAGE='0' ";
                                         lcSql += " and PHYCERTPERCENTAGE='0' ";
 
                                         loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
+                                        loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("tcFirmnumber", loLdcommon.gcFirmnumber));
                                         loReccount = loLdcommon.moDataadapter.Fill(tmpspanmargins);
 
                                         // This repeats the SBMCODE test of the enclosing branch,
@@ -1054,10 +1057,7 @@ namespace spanmargin
                                                 AvailmarginvalueColList40.Add(tmpNumber);
                                                 SegmentcodeColList40.Add("");
                                                 SeriescodeColList40.Add("");
-                                                // The client group is read from a column named with
-                                                // an empty string. That read throws unless such a
-                                                // column exists in the client list.
-                                                ClientgroupColList40.Add(Convert.ToString(checkfreemargin[""]));
+                                                ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                                 AssetcategoryColList40.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 // The residue is positive in one list and negated in
                                                 // its pair, so the two postings sum to zero on the
@@ -1078,7 +1078,7 @@ namespace spanmargin
                                                 AvailmarginvalueColList41.Add(tmpNumber);
                                                 SegmentcodeColList41.Add("");
                                                 SeriescodeColList41.Add("");
-                                                ClientgroupColList41.Add(Convert.ToString(checkfreemargin[""]));
+                                                ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                                 AssetcategoryColList41.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList41.Add(emargin * -1);
                                             }
@@ -1099,7 +1099,7 @@ namespace spanmargin
                                                 AvailmarginvalueColList41.Add(tmpNumber);
                                                 SegmentcodeColList41.Add("");
                                                 SeriescodeColList41.Add("");
-                                                ClientgroupColList41.Add(Convert.ToString(checkfreemargin[""]));
+                                                ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                                 AssetcategoryColList41.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList41.Add(emargin);
                                                 FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
@@ -1117,7 +1117,7 @@ namespace spanmargin
                                                 AvailmarginvalueColList40.Add(tmpNumber);
                                                 SegmentcodeColList40.Add("");
                                                 SeriescodeColList40.Add("");
-                                                ClientgroupColList40.Add(Convert.ToString(checkfreemargin[""]));
+                                                ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                                 AssetcategoryColList40.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList40.Add(emargin * -1);
                                             }
@@ -1156,10 +1156,12 @@ namespace spanmargin
                                     var tmpspanmargins = new DataTable();
 
                                     lcSql = " Select MARGINSPANPERCENTAGE,COLLMARGINPERCENTAGESPAN from ";
+                                    lcSql += " SPANMARGIN.COLLMARGINRATE WHERE FIRMNUMBER=:tcFirmnumber ";
                                     lcSql += " and VARMARGINPERCENTAGE='0' ";
                                     lcSql += " and PHYCERTPERCENTAGE='0' ";
 
                                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
+                                    loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("tcFirmnumber", loLdcommon.gcFirmnumber));
                                     loReccount = loLdcommon.moDataadapter.Fill(tmpspanmargins);
 
                                     if (Convert.ToString(checkfreemargin["SBMCODE"]) == "1")
@@ -1181,7 +1183,7 @@ namespace spanmargin
                                             AvailmarginvalueColList40.Add(tmpNumber);
                                             SegmentcodeColList40.Add("");
                                             SeriescodeColList40.Add("");
-                                            ClientgroupColList40.Add(Convert.ToString(checkfreemargin[""]));
+                                            ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                             AssetcategoryColList40.Add(0);
                                             ExcessmarginColList40.Add(emargin);
                                             FirmnumberColList41.Add(loLdcommon.gcFirmnumber);
@@ -1199,7 +1201,7 @@ namespace spanmargin
                                             AvailmarginvalueColList41.Add(tmpNumber);
                                             SegmentcodeColList41.Add("");
                                             SeriescodeColList41.Add("");
-                                            ClientgroupColList41.Add(Convert.ToString(checkfreemargin[""]));
+                                            ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                             AssetcategoryColList41.Add(0);
                                             ExcessmarginColList41.Add(emargin * -1);
                                         }
@@ -1220,7 +1222,7 @@ namespace spanmargin
                                             AvailmarginvalueColList41.Add(tmpNumber);
                                             SegmentcodeColList41.Add("");
                                             SeriescodeColList41.Add("");
-                                            ClientgroupColList41.Add(Convert.ToString(checkfreemargin[""]));
+                                            ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                             AssetcategoryColList41.Add(0);
                                             ExcessmarginColList41.Add(emargin);
                                             FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
@@ -1238,7 +1240,7 @@ namespace spanmargin
                                             AvailmarginvalueColList40.Add(tmpNumber);
                                             SegmentcodeColList40.Add("");
                                             SeriescodeColList40.Add("");
-                                            ClientgroupColList40.Add(Convert.ToString(checkfreemargin[""]));
+                                            ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
                                             AssetcategoryColList40.Add(0);
                                             ExcessmarginColList40.Add(emargin * -1);
                                         }
@@ -1264,10 +1266,10 @@ namespace spanmargin
                 if (li_Clientcodecol2.Count != 0)
                 {
                     lcSql = string.Empty;
-                    lcSql += "";
-                    lcSql += "";
-                    lcSql += "";
-                    lcSql = lcSql + "" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "";
+                    lcSql += "INSERT INTO SPANMARGIN.BENEFITMARGIN (FIRMNUMBER,CLICODE,CALCDATE,BENEFITMARGIN,CUSTOMERVARMARGIN,EXCHANGECODE)";
+                    lcSql += " VALUES (:li_Firmnumbercol,:li_Clientcodecol,:li_Datecol,";
+                    lcSql += ":li_Spanmarginvalue2,:li_Customervarmargin,";
+                    lcSql = lcSql + "'" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "')";
 
                     loCmd.CommandText = lcSql;
                     loCmd.CommandType = CommandType.Text;
@@ -1295,16 +1297,16 @@ namespace spanmargin
                     int loReccount2 = loCmd.ExecuteNonQuery();
                 }
 
-                loPremiumvalue = new OracleParameter("", OracleDbType.Double, 1, ParameterDirection.Input);
+                loPremiumvalue = new OracleParameter("li_Premiumvalue", OracleDbType.Double, 1, ParameterDirection.Input);
                 // The per-position SPAN rows are inserted only on a full run. A store-only run
                 // writes just the per-scrip file rows below.
                 if (li_Firmnumbercol.Count != 0 && tnOnlystorespan == 0)
                 {
                     lcSql = string.Empty;
-                    lcSql = "";
-                    lcSql += "";
-                    lcSql += "";
-                    lcSql += "";
+                    lcSql = "INSERT INTO SPANMARGIN.CLIENTSPANMARGIN (FIRMNUMBER,EXCHANGECODE,CLICODE,CALCDATE,MARGIN_VALUE,MARGIN_VAR,";
+                    lcSql += "ASSETCATEGORY,ACTIVECONTRACTS,MARGIN_ORIGINAL,MARGIN_ADDITIONAL)";
+                    lcSql += " VALUES (:li_Firmnumbercol,:li_Exchangecodecol,:li_Clientcodecol,:li_Datecol,:li_Spanmarginvalue,:li_Exchangemarginvalue,";
+                    lcSql += ":li_Customervarmargin,:li_Premiumvalue,:li_Additionalmarginvalue,:li_Deliverymarginvalue)";
                     lcSql += "";
 
                     loCmd.CommandText = lcSql;
@@ -1313,8 +1315,8 @@ namespace spanmargin
                     loCmd.ArrayBindCount = Convert.ToInt16(li_Firmnumbercol.Count);
                     OracleParameter loSpanmarginvalue = new OracleParameter("li_Spanmarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
                     OracleParameter loExchangemarginvalue = new OracleParameter("li_Exchangemarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
-                    OracleParameter loAdditionalmarginvalue = new OracleParameter("", OracleDbType.Double, 1, ParameterDirection.Input);
-                    OracleParameter loDeliverymarginvalue = new OracleParameter("", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loAdditionalmarginvalue = new OracleParameter("li_Additionalmarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loDeliverymarginvalue = new OracleParameter("li_Deliverymarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
 
                     loFirmnumbercol.Value = li_Firmnumbercol.ToArray();
                     loExchangecodecol.Value = li_Exchangecodecol.ToArray();
@@ -1348,9 +1350,9 @@ namespace spanmargin
                 if (FirmnumberColList.Count != 0)
                 {
                     lcSql = string.Empty;
-                    lcSql = "";
-                    lcSql += "";
-                    lcSql += "";
+                    lcSql = "INSERT INTO SPANMARGIN.CLIENTSCRIPSPANMARGIN (FIRMNUMBER,EXCHANGECODE,CLICODE,SCRIP_CD,CALCDATE,MARGIN_VALUE,MARGIN_VAR,EXPDATE)";
+                    lcSql += " VALUES (:li_Firmnumbercol,:li_Exchangecodecol,:li_Clientcodecol,:li_Scripcodecol,:li_Datecol,";
+                    lcSql += ":li_Spanmarginvalue,:li_Exchangemarginvalue,:li_Expirydatecol)";
 
                     loCmd.CommandText = lcSql;
                     loCmd.CommandType = CommandType.Text;
@@ -1358,8 +1360,8 @@ namespace spanmargin
                     // The count comes from the scrip file rows. A file with more than 32767 rows
                     // throws here and rolls back.
                     loCmd.ArrayBindCount = Convert.ToInt16(FirmnumberColList.Count);
-                    OracleParameter loScripcodecol = new OracleParameter("", OracleDbType.Char, 10, ParameterDirection.Input);
-                    OracleParameter loExpirydatecol = new OracleParameter("", OracleDbType.Char, 10, ParameterDirection.Input);
+                    OracleParameter loScripcodecol = new OracleParameter("li_Scripcodecol", OracleDbType.Char, 10, ParameterDirection.Input);
+                    OracleParameter loExpirydatecol = new OracleParameter("li_Expirydatecol", OracleDbType.Char, 10, ParameterDirection.Input);
                     OracleParameter loSpanmarginvalue = new OracleParameter("li_Spanmarginvalue", OracleDbType.Double);
                     OracleParameter loExchangemarginvalue = new OracleParameter("li_Exchangemarginvalue", OracleDbType.Double);
 
@@ -1398,30 +1400,30 @@ namespace spanmargin
                 // performed at the start of the transaction.
                 if (tnOnlystorespan == 0)
                 {
-                    OracleParameter loMarginspanpercentage = new OracleParameter("", OracleDbType.Double, 1, ParameterDirection.Input);
-                    OracleParameter loCollmarginpercentage = new OracleParameter("", OracleDbType.Double, 1, ParameterDirection.Input);
-                    OracleParameter loVallan = new OracleParameter("", OracleDbType.Int32, 1, ParameterDirection.Input);
-                    OracleParameter loBooktypecode = new OracleParameter("", OracleDbType.Char, 2, ParameterDirection.Input);
-                    OracleParameter loDatevalue = new OracleParameter("", OracleDbType.Date);
-                    OracleParameter loCollcategory = new OracleParameter("", OracleDbType.Char, 10, ParameterDirection.Input);
-                    OracleParameter loMultiplier = new OracleParameter("", OracleDbType.Double);
-                    OracleParameter loCollateraltype = new OracleParameter("", OracleDbType.Char, 1, ParameterDirection.Input);
-                    OracleParameter loMarginvalue = new OracleParameter("", OracleDbType.Double, 1, ParameterDirection.Input);
-                    OracleParameter loAvailmarginvalue = new OracleParameter("", OracleDbType.Double, 1, ParameterDirection.Input);
-                    OracleParameter loSegmentcode = new OracleParameter("", OracleDbType.Char, 10, ParameterDirection.Input);
-                    OracleParameter loSeriescode = new OracleParameter("", OracleDbType.Char, 10, ParameterDirection.Input);
-                    OracleParameter loClientgroup = new OracleParameter("", OracleDbType.Char, 10, ParameterDirection.Input);
-                    OracleParameter loExcessmargin = new OracleParameter("", OracleDbType.Double);
+                    OracleParameter loMarginspanpercentage = new OracleParameter("li_Marginspanpercentage", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loCollmarginpercentage = new OracleParameter("li_Collmarginpercentage", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loVallan = new OracleParameter("li_Vallan", OracleDbType.Int32, 1, ParameterDirection.Input);
+                    OracleParameter loBooktypecode = new OracleParameter("li_Booktypecode", OracleDbType.Char, 2, ParameterDirection.Input);
+                    OracleParameter loDatevalue = new OracleParameter("li_Datevalue", OracleDbType.Date);
+                    OracleParameter loCollcategory = new OracleParameter("li_Collcategory", OracleDbType.Char, 10, ParameterDirection.Input);
+                    OracleParameter loMultiplier = new OracleParameter("li_Multiplier", OracleDbType.Double);
+                    OracleParameter loCollateraltype = new OracleParameter("li_Collateraltype", OracleDbType.Char, 1, ParameterDirection.Input);
+                    OracleParameter loMarginvalue = new OracleParameter("li_Marginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loAvailmarginvalue = new OracleParameter("li_Availmarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loSegmentcode = new OracleParameter("li_Segmentcode", OracleDbType.Char, 10, ParameterDirection.Input);
+                    OracleParameter loSeriescode = new OracleParameter("li_Seriescode", OracleDbType.Char, 10, ParameterDirection.Input);
+                    OracleParameter loClientgroup = new OracleParameter("li_Clientgroup", OracleDbType.Char, 10, ParameterDirection.Input);
+                    OracleParameter loExcessmargin = new OracleParameter("li_Excessmargin", OracleDbType.Double);
 
                     if (ClientcodeColList40.Count != 0)
                     {
                         lcSql = string.Empty;
-                        lcSql = "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql += "";
+                        lcSql = "INSERT INTO SPANMARGIN.COLLATERALPOSTING (POSTINGTYPE,FIRMNUMBER,MARGINSPANPERCENTAGE,COLLMARGINPERCENTAGE,EXCHANGECODE,VALLAN,";
+                        lcSql += "BOOKTYPECODE,POSTINGDATE,COLLCATEGORY,CLICODE,MULTIPLIER,COLLATERALTYPE,MARGINVALUE,AVAILMARGINVALUE,SEGMENTCODE,";
+                        lcSql += "SERIESCODE,CLIENTGROUP,ASSETCATEGORY,EXCESSMARGIN) VALUES (40,:li_Firmnumbercol,:li_Marginspanpercentage,";
+                        lcSql += ":li_Collmarginpercentage,:li_Exchangecodecol,:li_Vallan,:li_Booktypecode,:li_Datevalue,:li_Collcategory,";
+                        lcSql += ":li_Clientcodecol,:li_Multiplier,:li_Collateraltype,:li_Marginvalue,:li_Availmarginvalue,:li_Segmentcode,";
+                        lcSql += ":li_Seriescode,:li_Clientgroup,:li_Customervarmargin,:li_Excessmargin)";
 
                         loCmd.CommandText = lcSql;
                         loCmd.CommandType = CommandType.Text;
@@ -1475,12 +1477,12 @@ namespace spanmargin
                     if (ClientcodeColList41.Count != 0)
                     {
                         lcSql = string.Empty;
-                        lcSql = "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql += "";
-                        lcSql += "";
+                        lcSql = "INSERT INTO SPANMARGIN.COLLATERALPOSTING (POSTINGTYPE,FIRMNUMBER,MARGINSPANPERCENTAGE,COLLMARGINPERCENTAGE,EXCHANGECODE,VALLAN,";
+                        lcSql += "BOOKTYPECODE,POSTINGDATE,COLLCATEGORY,CLICODE,MULTIPLIER,COLLATERALTYPE,MARGINVALUE,AVAILMARGINVALUE,SEGMENTCODE,";
+                        lcSql += "SERIESCODE,CLIENTGROUP,ASSETCATEGORY,EXCESSMARGIN) VALUES (41,:li_Firmnumbercol,:li_Marginspanpercentage,";
+                        lcSql += ":li_Collmarginpercentage,:li_Exchangecodecol,:li_Vallan,:li_Booktypecode,:li_Datevalue,:li_Collcategory,";
+                        lcSql += ":li_Clientcodecol,:li_Multiplier,:li_Collateraltype,:li_Marginvalue,:li_Availmarginvalue,:li_Segmentcode,";
+                        lcSql += ":li_Seriescode,:li_Clientgroup,:li_Customervarmargin,:li_Excessmargin)";
 
                         loCmd.CommandText = lcSql;
                         loCmd.CommandType = CommandType.Text;

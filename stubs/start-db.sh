@@ -6,7 +6,7 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 data=${SPANMARGIN_PGDATA:-/tmp/spanmargin-pgdata}
 port=${SPANMARGIN_PGPORT:-55432}
-export PATH=/usr/local/bin:$PATH
+export PATH=/usr/local/bin:$PATH:/usr/lib/postgresql/15/bin
 as_postgres() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- env PATH="$PATH" "$@"; else "$@"; fi; }
 
 if [ ! -s "$data/PG_VERSION" ]; then
