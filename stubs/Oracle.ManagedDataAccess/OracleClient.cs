@@ -101,11 +101,7 @@ namespace Oracle.ManagedDataAccess.Client
             return lnRows;
         }
 
-        internal NpgsqlDataReader ExecuteReader()
-        {
-            using NpgsqlCommand loCommand = Translate(-1);
-            return loCommand.ExecuteReader();
-        }
+        internal NpgsqlDataReader ExecuteReader() => Translate(-1).ExecuteReader();
 
         public void Dispose() { }
 
