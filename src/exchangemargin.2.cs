@@ -289,9 +289,9 @@ namespace spanmargin
                     curCustodianmaster = null;
                     return false;
                 }
-                // The composite key on EXCHANGECODE and DEFAULTCUSTODIAN throws if the custodian
-                // master returns duplicate pairs. That exception rolls the run back.
-                curCustodianmaster.PrimaryKey = new DataColumn[] { curCustodianmaster.Columns["EXCHANGECODE"], curCustodianmaster.Columns["DEFAULTCUSTODIAN"] };
+                // The composite key on EXCHANGECODE and CPID throws if the custodian master returns
+                // duplicate pairs. That exception rolls the run back.
+                curCustodianmaster.PrimaryKey = new DataColumn[] { curCustodianmaster.Columns["EXCHANGECODE"], curCustodianmaster.Columns["CPID"] };
 
 
                 ////Reading Custodian Master - End

@@ -38,6 +38,8 @@ public class CalcSpanMarginTests
     {
         Db.Reset();
         Db.Insert("SPANMARGIN.COLLMARGINRATE", "F1", 50, 25, 0, 0);
+        Db.Insert("CUSTODIANMASTER", "F1", "NSE", "C1");
+        Db.Insert("CUSTODIANMASTER", "F1", "NSE", "C2");
         Db.Insert("CLIENTMASTER", "F1", "1", "A1", "101", "1", "0", "G1", 4, 7, 10);
         Db.Insert("CLIENTMASTER", "F1", "2", "B1", "102", "1", "0", "G2", 0, 8, 10);
         Db.Insert("CLIENTMASTER", "F1", "3", "C1", "103", "1", "1", "G3", 0, 9, 20);
