@@ -28,7 +28,7 @@ switch (Arg(0))
 {
     case "import": // exchange booktype vallan operation date file [applyreversemargin]
         llDone = loExchangemargin.ImportMg17spanexchangemargin(loLdcommon, args[1], args[2], int.Parse(args[3]), args[4], Date(5), args[6], 1,
-            int.Parse(Arg(7) == "" ? "0" : args[7]), out DataTable ltblLevied, new LdAddon.ldclasslibrary(), new Ldmasters.ldclasslibrary(), Path.GetFileName(args[6]));
+            Arg(7) == "" ? 0 : int.Parse(args[7]), out DataTable ltblLevied, new LdAddon.ldclasslibrary(), new Ldmasters.ldclasslibrary(), Path.GetFileName(args[6]));
         laTables = [ltblLevied];
         break;
     case "calc": // exchange booktype vallan operation date clientspanxml clientscripspanxml extramargin applyreverse scripvarmargin benmargincredit onlystorespan

@@ -128,15 +128,15 @@ public class CalcSpanMarginTests
     }
 
     [Theory]
-    [InlineData("", "x", "Clientspanxmlfile is empty")]
-    [InlineData("x", "", "tcClientscripspanxmlfile is empty")]
-    [InlineData("/nonexistent/span.xml", "x", "doesn't exists")]
+    [InlineData("", null, "Clientspanxmlfile is empty")]
+    [InlineData(null, "", "tcClientscripspanxmlfile is empty")]
+    [InlineData("/nonexistent/span.xml", null, "doesn't exists")]
     public void CalcNeedsBothFiles(string tcClientspan, string tcScripspan, string tcMessage)
     {
         Clients();
         var loLdcommon = Db.Session();
 
-        Assert.False(Calc(loLdcommon, out _, out _, tcClientspan: tcClientspan == "x" ? ClientSpan : tcClientspan, tcScripspan: tcScripspan == "x" ? ScripSpan : tcScripspan));
+        Assert.False(Calc(loLdcommon, out _, out _, tcClientspan: tcClientspan, tcScripspan: tcScripspan));
 
         Assert.Contains(tcMessage, loLdcommon.gcErrormessage);
     }

@@ -17,26 +17,26 @@ namespace LdAddon
             DataTable ltblSettlementmaster = new DataTable();
             try
             {
-                string lcSql = "SELECT * FROM SETTLEMENTMASTER WHERE EXCHANGECODE=:EXCHANGECODE AND BOOKTYPECODE=:BOOKTYPECODE";
-                loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("EXCHANGECODE", tcExchangecode));
-                loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("BOOKTYPECODE", tcBooktypecode));
+                string lcSql = "SELECT * FROM SETTLEMENTMASTER WHERE EXCHANGECODE=:EXCHANGECODE AND BOOKTYPECODE=:BOOKTYPECODE AND ";
+                object loValue;
                 switch (tnOption)
                 {
                     case 5:
-                        lcSql += " AND SETTLMENTNO=:SETTLMENTNO";
-                        loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SETTLMENTNO", tnSettlementnumber));
+                        lcSql += "SETTLMENTNO=:SETTLMENTNO";
+                        loValue = tnSettlementnumber;
                         break;
                     case 6:
-                        lcSql += " AND TRADINGFROM<=:TRADINGDATE AND TRADINGTO>=:TRADINGDATE";
-                        loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("TRADINGDATE", tdTransactiondate));
-                        loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("TRADINGDATE", tdTransactiondate));
+                        lcSql += ":TRADINGDATE BETWEEN TRADINGFROM AND TRADINGTO";
+                        loValue = tdTransactiondate;
                         break;
                     default:
                         loLdcommon.gcErrormessage = "Settlement master option " + tnOption + " is not known";
                         return ltblSettlementmaster;
                 }
-                loLdcommon.moDataadapter.SelectCommand.CommandText = lcSql + " ORDER BY SETTLMENTNO";
+                loLdcommon.moDataadapter = new OracleDataAdapter(lcSql + " ORDER BY SETTLMENTNO", loLdcommon.gcConn);
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("EXCHANGECODE", tcExchangecode));
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("BOOKTYPECODE", tcBooktypecode));
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SETTLEMENT", loValue));
                 loLdcommon.moDataadapter.Fill(ltblSettlementmaster);
                 loLdcommon.gcErrormessage = "OK";
             }
