@@ -227,9 +227,8 @@ namespace spanmargin {
 							string lcDummyDouble = string.Empty; lcDummyDouble = lastring[2];
 							ldrExchmarginimport["BUSINESSDATE"] = lastring[0]; ldrExchmarginimport["CLIENT"] = lastring[1];
 							double lnDummyout111;
-							// Column 2 is checked as a number here; the same text is also stored
-							// as MARGIN below, so a value of "1250.5" becomes both the outstanding
-							// position and the margin.
+							// Column 2, the outstanding position, is checked as a number here;
+							// column 3 is the margin.
 							if (double.TryParse(lcDummyDouble, out lnDummyout111)) {
 								ldrExchmarginimport["OUTSTANDINGPOSITION"] = Convert.ToDouble(lcDummyDouble);
 							} else { loStreamreader.Close(); 
@@ -237,7 +236,7 @@ namespace spanmargin {
 								if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } 
 								return false;
 							}
-							ldrExchmarginimport["MARGIN"] = lastring[2];
+							ldrExchmarginimport["MARGIN"] = lastring[3];
 							// Looks up the file's client code in the custodian master by exchange
 							// and Cpid; when found its Cpid is used, otherwise the raw client code
 							// stays as the unique client code.
@@ -288,10 +287,7 @@ namespace spanmargin {
 							ldrCustoadyinsert["RECORDCHANGEID"] = ldrAccountholderdetailsforclientcodenotincustodian["RECORDCHANGEID"];
 							ldrCustoadyinsert["RECORDNUMBER"] = 0;
 							ltbCurrerntSettlementmargin.Rows.Add(ldrCustoadyinsert);
-							// The CPID is concatenated unquoted into a DataTable filter
-							// expression, so it must be numeric for the comparison to work; a
-							// non-numeric CPID makes Select throw.
-							DataRow[] ltblClientcodesandsegindicatorxpositiontable = ltblNewmaster.Select("CPID=" + Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]) + " and SEGMENTINDICATOR IN(4,8)");//4 ANd 8 are X posn
+							DataRow[] ltblClientcodesandsegindicatorxpositiontable = ltblNewmaster.Select("CPID='" + Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]) + "' and SEGMENTINDICATOR IN(4,8)");//4 ANd 8 are X posn
 							// One margin row is added per matching position row, each with the
 							// client's full file margin, so a client with three positions gets
 							// three rows carrying the same amount.
@@ -334,13 +330,13 @@ namespace spanmargin {
 
 				if (tcExchangeOperation.Trim() == "IMPORTSPANEL" || tcExchangeOperation.Trim() == "IMPORTSPANNOMARGIN") {
 					if (tnApplyreversemargin == 1) {
-						// Every client with profile type 20 gets one row whose margin is the total
-						// of all file margins, for example lines of 100 and 250 give 350 to each
-						// such client.
+						// Every client with profile type 20 and no margin row yet gets one row whose
+						// margin is the total of all file margins, for example lines of 100 and 250
+						// give 350 to each such client.
 						for (int ljCounter = 0; ljCounter < ltblOldclientcodetotable.Rows.Count; ljCounter++) {//check all clients in account holder party master
 							// Compared as a string, so the column value must convert to exactly
 							// "20".
-							if (Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["PARTYPROFILETYPECODE"]) == "20") {
+							if (Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["PARTYPROFILETYPECODE"]) == "20" && ltbCurrerntSettlementmargin.Rows.Find(new object[] { ltblOldclientcodetotable.Rows[ljCounter]["CPID"] }) == null) {
 								double lndummytoreverse = 0.00;
 								for (int ljCounter1 = 0; ljCounter1 <= ltblExchangemarginfile.Rows.Count - 1; ljCounter1++) { lndummytoreverse = lndummytoreverse + Convert.ToDouble(ltblExchangemarginfile.Rows[ljCounter1]["MARGIN"]); }//Find total amt to reverse
 								DataRow ldrmarginallocatetoccustodian = ltbCurrerntSettlementmargin.NewRow();
@@ -350,9 +346,17 @@ namespace spanmargin {
 								ldrmarginallocatetoccustodian["DAILYMARGINDATE"] = tdTransactiondate;
 								ldrmarginallocatetoccustodian["RECORDCHANGEID"] = ltblOldclientcodetotable.Rows[ljCounter]["RECORDCHANGEID"];
 								ldrmarginallocatetoccustodian["RECORDNUMBER"] = 0;
-								// A CPID already in the table throws ConstraintException because
-								// of the CPID primary key.
 								ltbCurrerntSettlementmargin.Rows.Add(ldrmarginallocatetoccustodian);
+								DataRow ldrpositiontoimport = ltblSpantobelevied.NewRow();
+								ldrpositiontoimport["FIRMNUMBER"] = loLdcommon.gcFirmnumber; ldrpositiontoimport["EXCHANGECODE"] = tcExchangecode;
+								ldrpositiontoimport["CPID"] = ltblOldclientcodetotable.Rows[ljCounter]["CPID"]; ldrpositiontoimport["BUSINESSDATE"] = tdTransactiondate;
+								ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"] = lndummytoreverse; ldrpositiontoimport["RECORDNUMBER"] = 0;
+								ltblSpantobelevied.Rows.Add(ldrpositiontoimport);
+								laSpantogofalloutfile.Add(loLdcommon.gcFirmnumber); laSpantogofalloutexchangecode.Add(tcExchangecode);
+								laSpantogofalloutscripcode.Add(Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["CPID"]));
+								laSpantogofalloutobligationdate.Add(Convert.ToDateTime(tdTransactiondate));
+								laSpantogofalloutamount.Add(lndummytoreverse);
+								laSpantogofalloutsettlementnumber.Add(0);
 							}
 						}
 					}
@@ -469,10 +473,8 @@ namespace spanmargin {
 				// Reads the trailing ":line N" from the stack trace, which only appears when debug
 				// symbols are present; otherwise the logged line stays 0.
 				int lnLinenumber = 0; if (System.Text.RegularExpressions.Regex.IsMatch(loException.StackTrace, @":line \d+$")) {
-					// Takes the text after the first ":line", so with several frames the Substring
-					// holds more than the number and Convert.ToInt32 throws inside the catch
-					// block.
-					if (System.Text.RegularExpressions.Regex.Match(loException.StackTrace, @":line \d+$").Index > 0) { lnLinenumber = Convert.ToInt32(loException.StackTrace.Substring(loException.StackTrace.IndexOf(":line", 0) + 6)); }
+					// Takes the text after the last ":line", the number of this method's frame.
+					if (System.Text.RegularExpressions.Regex.Match(loException.StackTrace, @":line \d+$").Index > 0) { lnLinenumber = Convert.ToInt32(loException.StackTrace.Substring(loException.StackTrace.LastIndexOf(":line") + 6)); }
 				}
 				loLdcommon.gcErrormessage = "Error : " + loException.Message + System.Environment.NewLine + "Module Name : " + System.Reflection.MethodBase.GetCurrentMethod().Name + "    Line : " + lnLinenumber.ToString();
 				// The last SQL text and client code are logged to show how far the import got.
