@@ -491,9 +491,7 @@ namespace spanmargin
                             loNClientScripRow["ASSETCATEGORY"] = 0;
                             curClientscripspantobelevied.Rows.Add(loNClientScripRow);
 
-                            // The client code goes into the filter unquoted, so the select works
-                            // only while client codes are numeric text.
-                            var loNewRows = tmpclfilepositiontable.Select("CLICODE=" + Convert.ToString(loSpanclientfile["CLICODE"]) + "");
+                            var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loSpanclientfile["CLICODE"]) + "'");
                             if (loNewRows.Length != 0)
                             {
                                 // The total net quantity is the divisor that spreads the client's
@@ -601,8 +599,8 @@ namespace spanmargin
                         for (int lnLoop2 = 0; lnLoop2 <= loClientmaster.Rows.Count - 1; lnLoop2++)
                         {
                             // Only clients flagged LOSSMARGINTODELIVERY = "1" receive a reverse
-                            // margin row.
-                            if (Convert.ToString(loClientmaster.Rows[lnLoop2]["LOSSMARGINTODELIVERY"]) == "1")
+                            // margin row, and only when they have no scrip margin row yet.
+                            if (Convert.ToString(loClientmaster.Rows[lnLoop2]["LOSSMARGINTODELIVERY"]) == "1" && curClientscripspantobelevied.Rows.Find(new object[] { loClientmaster.Rows[lnLoop2]["CLICODE"] }) == null)
                             {
                                 double TotalMargin = 0;
                                 double TotalExcMargin=0;
@@ -616,9 +614,6 @@ namespace spanmargin
                                     TotalExcMargin += Convert.ToDouble(curClientspansfile.Rows[lnLoop3]["MARGIN_VAR"]);
                                 }
 
-                                // This Rows.Add throws a constraint error if the client already
-                                // has a scrip row from the stored data or from the loop above. The
-                                // whole run then rolls back.
                                 DataRow loNClientScripRow = curClientscripspantobelevied.NewRow();
                                 loNClientScripRow["EXCHANGECODE"] = tcExchangecode;
                                 loNClientScripRow["CLICODE"] = loClientmaster.Rows[lnLoop2]["CLICODE"];
@@ -640,7 +635,8 @@ namespace spanmargin
                 prevvalmargindate = tdTransactiondate.AddMonths(-1);
                 prevvalmargindate = prevvalmargindate.AddDays(1);
                 // curBenmargins stays empty with no columns unless tnBenmargincredit is 1. The key
-                // assignment below then looks up a missing column.
+                // assignment below then gets a null column and leaves the table without a key; the
+                // table is searched only when tnBenmargincredit is 1.
                 var curBenmargins = new DataTable();
                 if (tnBenmargincredit == 1)
                 {
@@ -963,9 +959,7 @@ namespace spanmargin
                             // client fully covered by benefit gets none.
                             if (Checkingtotalmargin > 0)
                             {
-                                // Uses the same unquoted numeric client filter as the SPAN split
-                                // above.
-                                var loNewRows = tmpclfilepositiontable.Select("CLICODE=" + Convert.ToString(checkfreemargin["CLICODE"]) + "");
+                                var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(checkfreemargin["CLICODE"]) + "'");
                                 if (loNewRows.Length != 0)
                                 {
                                     double Totalntpltradeqty = 0;
@@ -1037,10 +1031,9 @@ namespace spanmargin
                                             // Each position yields a pair of postings: one dated
                                             // with the transaction date and Vallan, the other with
                                             // the settlement date and settlement number. The
-                                            // LOSSMARGINTODELIVERY value decides which list (40 or
-                                            // 41) gets which date and which one carries the
-                                            // negated residue.
-                                            if (Convert.ToString(checkfreemargin["LOSSMARGINTODELIVERY"]) == "SPAN/NORMAL")
+                                            // operation decides which list (40 or 41) gets which
+                                            // date and which one carries the negated residue.
+                                            if (tcExchangeOperation.Trim() == "SPAN/NORMAL")
                                             {
                                                 FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
                                                 MarginspanpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
@@ -1166,7 +1159,7 @@ namespace spanmargin
 
                                     if (Convert.ToString(checkfreemargin["SBMCODE"]) == "1")
                                     {
-                                        if (Convert.ToString(checkfreemargin["LOSSMARGINTODELIVERY"]) == "SPAN/NORMAL")
+                                        if (tcExchangeOperation.Trim() == "SPAN/NORMAL")
                                         {
                                             FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
                                             MarginspanpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
@@ -1762,13 +1755,13 @@ namespace spanmargin
             catch (Exception GeneratedExceptionName)
             {
                 // lnErrorline stays 0 when the stack trace carries no line information. The parse
-                // below expects the text after "line" to be a plain number.
+                // below reads the number after the last ":line", that of this method's frame.
                 int lnErrorline = 0;
-                if (Regex.IsMatch(GeneratedExceptionName.StackTrace, "line"))
+                if (Regex.IsMatch(GeneratedExceptionName.StackTrace, @":line \d+$"))
                 {
-                    if (Regex.Match(GeneratedExceptionName.StackTrace, "line").Index > 0)
+                    if (Regex.Match(GeneratedExceptionName.StackTrace, @":line \d+$").Index > 0)
                     {
-                        lnErrorline = Convert.ToInt32(GeneratedExceptionName.StackTrace.Substring(GeneratedExceptionName.StackTrace.IndexOf("line", 0) + 6));
+                        lnErrorline = Convert.ToInt32(GeneratedExceptionName.StackTrace.Substring(GeneratedExceptionName.StackTrace.LastIndexOf(":line") + 6));
                     }
                 }
                 // The "ER - " prefix differs from "OK", so callers using the prefix check treat
