@@ -133,7 +133,7 @@ namespace spanmargin
                 loSw = null;
 
                 // Filename along with the path created as per given name
-                lcPath = lcFilepath + "\\" + DateTime.Now.ToString("ddMMMyyyyhhmmss") + ".txt";
+                lcPath = lcFilepath + "\\" + DateTime.Now.ToString("ddMMMyyyyHHmmss") + ".txt";
                 loSw = new StreamWriter(@lcPath);
 
                 lcVouchertype = string.Empty;
@@ -316,6 +316,8 @@ namespace spanmargin
 #pragma warning restore RS1035 // Do not use APIs banned for analyzers
                 loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, loEx.StackTrace, loLdcommon.gcErrormessage, "", "ERROR", lcQuery);
                 // End - Error log
+
+                loSw?.Dispose();
 
                 // Closing the connection
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
