@@ -328,8 +328,6 @@ namespace spanmargin
                 tmpclfilepositiontable = new DataTable();
                 tranpluspos.tranposplus loPCommon = new tranpluspos.tranposplus();
 
-                int io = 7;
-
                 string tcFirmnumber = string.Empty;
                 string tcAssettype = string.Empty;
                 string tcMarkettypecode = string.Empty;
@@ -341,7 +339,7 @@ namespace spanmargin
 
                 // Quotes in the exchange and book type codes are doubled because both are spliced
                 // into the filter text. tnVallan is an int, so it needs no escaping.
-                tmpclfilepositiontable = loPCommon.cashplusfonetoutstandingposition(io, tcFirmnumber, tcAssettype, tcMarkettypecode, tcInstrumentname, tcScripcode, tcOptiontype, tcCallorput, " WHERE instrumentmaster.exchangecode='" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "' and instrumentmaster.booktypecode='" + (tcBooktypecode ?? string.Empty).Replace("'", "''") + "' and outstandingposition.VALLAN='" + tnVallan + "' ", loLdcommon, tcAssetcode, true, false, false);
+                tmpclfilepositiontable = loPCommon.cashplusfonetoutstandingposition(7, tcFirmnumber, tcAssettype, tcMarkettypecode, tcInstrumentname, tcScripcode, tcOptiontype, tcCallorput, " WHERE instrumentmaster.exchangecode='" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "' and instrumentmaster.booktypecode='" + (tcBooktypecode ?? string.Empty).Replace("'", "''") + "' and outstandingposition.VALLAN='" + tnVallan + "' ", loLdcommon, tcAssetcode, true, false, false);
 
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
@@ -389,13 +387,13 @@ namespace spanmargin
                 // The client file must hold CLICODE, MARGIN_VALUE and MARGIN_VAR columns. Setting
                 // CLICODE as the key throws if the file lists a client twice, which aborts the
                 // run.
-                XmlReadMode loXml = curClientspansfile.ReadXml(tcClientspanxmlfile);
+                curClientspansfile.ReadXml(tcClientspanxmlfile);
                 curClientspansfile.PrimaryKey = new DataColumn[] { curClientspansfile.Columns["CLICODE"] };
                 ////starting reading clienttable
                 var curClientspanscrip = new DataTable();
                 // The scrip file is copied row for row into the per-scrip lists. No client master
                 // check or extra margin is applied to those rows.
-                XmlReadMode loXml1 = curClientspanscrip.ReadXml(tcClientscripspanxmlfile);
+                curClientspanscrip.ReadXml(tcClientscripspanxmlfile);
 
                 for (int lnLoop0 = 0; lnLoop0 <= curClientspanscrip.Rows.Count - 1; lnLoop0++)
                 {
@@ -444,7 +442,7 @@ namespace spanmargin
                 lcSql += "";
                 lcSql += " ";
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                int loReccount = loLdcommon.moDataadapter.Fill(curClientscripspantobelevied);
+                loLdcommon.moDataadapter.Fill(curClientscripspantobelevied);
                 // CLICODE is the key, so a client that already has a stored scrip margin row is
                 // found by the check below and skipped. Duplicate client codes in the stored table
                 // would throw here.
@@ -537,7 +535,7 @@ namespace spanmargin
                                     li_Firmnumbercol.Add(loLdcommon.gcFirmnumber);
                                     li_Exchangecodecol.Add(tcExchangecode);
                                     li_Clientcodecol.Add(Convert.ToString(loSpanclientfile["CLICODE"]));
-                                    li_Datecol.Add(Convert.ToDateTime(tdTransactiondate));
+                                    li_Datecol.Add(tdTransactiondate);
                                     li_Spanmarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VALUE"]));
                                     li_Exchangemarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VAR"]));
                                     // li_Customervarmargin carries the position's ASSETCATEGORY,
@@ -574,7 +572,7 @@ namespace spanmargin
                                 li_Firmnumbercol.Add(loLdcommon.gcFirmnumber);
                                 li_Exchangecodecol.Add(tcExchangecode);
                                 li_Clientcodecol.Add(Convert.ToString(loSpanclientfile["CLICODE"]));
-                                li_Datecol.Add(Convert.ToDateTime(tdTransactiondate));
+                                li_Datecol.Add(tdTransactiondate);
                                 li_Spanmarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VALUE"]));
                                 li_Exchangemarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VAR"]));
                                 li_Customervarmargin.Add(0);
@@ -778,7 +776,7 @@ namespace spanmargin
                     lcSql += "";
 
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                    loReccount = loLdcommon.moDataadapter.Fill(curBenmargins);
+                    loLdcommon.moDataadapter.Fill(curBenmargins);
                     curBenmargins.Columns.Add("AVAILBENMARGINS", typeof(double));
                 }
 
@@ -943,7 +941,7 @@ namespace spanmargin
                                         li_Firmnumbercol2.Add(loLdcommon.gcFirmnumber);
                                         li_Exchangecodecol2.Add(tcExchangecode);
                                         li_Clientcodecol2.Add(Convert.ToString(curClientscripspantobelevied.Rows[lnLoop3]["CLICODE"]));
-                                        li_Datecol2.Add(Convert.ToDateTime(tdTransactiondate));
+                                        li_Datecol2.Add(tdTransactiondate);
                                         li_Spanmarginvalue2.Add(trueAdjustedbenmargin);
                                         li_Customervarmargin2.Add(0);
                                         // The uncapped benefit is subtracted. A benefit of 8000
@@ -1022,7 +1020,7 @@ namespace spanmargin
 
                                         loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("tcFirmnumber", loLdcommon.gcFirmnumber));
-                                        loReccount = loLdcommon.moDataadapter.Fill(tmpspanmargins);
+                                        loLdcommon.moDataadapter.Fill(tmpspanmargins);
 
                                         // This repeats the SBMCODE test of the enclosing branch,
                                         // so it is always true here.
@@ -1041,7 +1039,7 @@ namespace spanmargin
                                                 ExchangecodeColList40.Add(tcExchangecode);
                                                 BooktypecodeColList40.Add(tcBooktypecode);
                                                 VallanColList40.Add(tnVallan);
-                                                DateColList40.Add(Convert.ToDateTime(tdTransactiondate));
+                                                DateColList40.Add(tdTransactiondate);
                                                 CollcategoryColList40.Add("");
                                                 ClientcodeColList40.Add(Convert.ToString(checkfreemargin["CLICODE"]));
                                                 MultiplierColList40.Add(tmpNumberBelow);
@@ -1083,7 +1081,7 @@ namespace spanmargin
                                                 ExchangecodeColList41.Add(tcExchangecode);
                                                 BooktypecodeColList41.Add(tcBooktypecode);
                                                 VallanColList41.Add(tnVallan);
-                                                DateColList41.Add(Convert.ToDateTime(tdTransactiondate));
+                                                DateColList41.Add(tdTransactiondate);
                                                 CollcategoryColList41.Add("");
                                                 ClientcodeColList41.Add(Convert.ToString(checkfreemargin["CLICODE"]));
                                                 MultiplierColList41.Add(tmpNumberBelow);
@@ -1155,7 +1153,7 @@ namespace spanmargin
 
                                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                                     loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("tcFirmnumber", loLdcommon.gcFirmnumber));
-                                    loReccount = loLdcommon.moDataadapter.Fill(tmpspanmargins);
+                                    loLdcommon.moDataadapter.Fill(tmpspanmargins);
 
                                     if (Convert.ToString(checkfreemargin["SBMCODE"]) == "1")
                                     {
@@ -1167,7 +1165,7 @@ namespace spanmargin
                                             ExchangecodeColList40.Add(tcExchangecode);
                                             BooktypecodeColList40.Add(tcBooktypecode);
                                             VallanColList40.Add(tnVallan);
-                                            DateColList40.Add(Convert.ToDateTime(tdTransactiondate));
+                                            DateColList40.Add(tdTransactiondate);
                                             CollcategoryColList40.Add("");
                                             ClientcodeColList40.Add(Convert.ToString(checkfreemargin["CLICODE"]));
                                             MultiplierColList40.Add(tmpNumberBelow);
@@ -1206,7 +1204,7 @@ namespace spanmargin
                                             ExchangecodeColList41.Add(tcExchangecode);
                                             BooktypecodeColList41.Add(tcBooktypecode);
                                             VallanColList41.Add(tnVallan);
-                                            DateColList41.Add(Convert.ToDateTime(tdTransactiondate));
+                                            DateColList41.Add(tdTransactiondate);
                                             CollcategoryColList41.Add("");
                                             ClientcodeColList41.Add(Convert.ToString(checkfreemargin["CLICODE"]));
                                             MultiplierColList41.Add(tmpNumberBelow);
@@ -1287,7 +1285,7 @@ namespace spanmargin
                     loCmd.Parameters.Add(loDatecol);
                     loCmd.Parameters.Add(lo_Spanmarginvalue2);
                     loCmd.Parameters.Add(loCustomervarmargin);
-                    int loReccount2 = loCmd.ExecuteNonQuery();
+                    loCmd.ExecuteNonQuery();
                 }
 
                 loPremiumvalue = new OracleParameter("li_Premiumvalue", OracleDbType.Double, 1, ParameterDirection.Input);
@@ -1464,7 +1462,7 @@ namespace spanmargin
                         loCmd.Parameters.Add(loClientgroup);
                         loCmd.Parameters.Add(loCustomervarmargin);
                         loCmd.Parameters.Add(loExcessmargin);
-                        int loReccount6 = loCmd.ExecuteNonQuery();
+                        loCmd.ExecuteNonQuery();
                     }
 
                     if (ClientcodeColList41.Count != 0)
@@ -1523,7 +1521,7 @@ namespace spanmargin
                         loCmd.Parameters.Add(loClientgroup);
                         loCmd.Parameters.Add(loCustomervarmargin);
                         loCmd.Parameters.Add(loExcessmargin);
-                        int loReccount7 = loCmd.ExecuteNonQuery();
+                        loCmd.ExecuteNonQuery();
                     }
 
                     loMarginspanpercentage?.Dispose();

@@ -107,12 +107,6 @@ namespace spanmargin {
 				ltblNewmaster = new DataTable();
 				tranpluspos.tranposplus loNetposplus = new tranpluspos.tranposplus();
 
-				var larecordchangeid = new System.Collections.Generic.List <string>();
-				var laexchangecode = new System.Collections.Generic.List <string>();
-				var labooktypecode = new System.Collections.Generic.List <string>();
-				var lanegotiatedsettlementnumber = new System.Collections.Generic.List <int>();
-				var launiqueclientcode = new System.Collections.Generic.List <string>();
-				var launegotiatedquantity = new System.Collections.Generic.List <double>();
 				string lctransactiondateferomto = string.Empty; string lctransactiondaterange = string.Empty;
 				string lcsegindicator = string.Empty; string lcordertype = string.Empty;
 				string lcbuysellindicator = string.Empty; string lctradeaccounttype = string.Empty;
@@ -224,7 +218,7 @@ namespace spanmargin {
 								ltblOldclientcodetotable?.Dispose(); ltblOldclientcodetotable = null; loStreamreader?.Dispose(); loStreamreader = null;
 								ltblNewmaster?.Dispose(); ltblNewmaster = null; lcIdentificationcode = null; return false;
 							}
-							string lcDummyDouble = string.Empty; lcDummyDouble = lastring[2];
+							string lcDummyDouble = lastring[2];
 							ldrExchmarginimport["BUSINESSDATE"] = lastring[0]; ldrExchmarginimport["CLIENT"] = lastring[1];
 							double lnDummyout111;
 							// Column 2, the outstanding position, is checked as a number here;
@@ -232,7 +226,7 @@ namespace spanmargin {
 							if (double.TryParse(lcDummyDouble, out lnDummyout111)) {
 								ldrExchmarginimport["OUTSTANDINGPOSITION"] = Convert.ToDouble(lcDummyDouble);
 							} else { loStreamreader.Close(); 
-								loLdcommon.gcErrormessage = "Error in exchange margin upload file for exchange " + tcExchangecode.Trim() + ". Error reading amount  '" + Convert.ToString(lastring[1]) + "' in line";
+								loLdcommon.gcErrormessage = "Error in exchange margin upload file for exchange " + tcExchangecode.Trim() + ". Error reading amount  '" + lastring[1] + "' in line";
 								if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } 
 								return false;
 							}
@@ -242,18 +236,12 @@ namespace spanmargin {
 							// stays as the unique client code.
 							DataRow ltblClientcode = ltblCustodian.Rows.Find(new object[] { tcExchangecode, lastring[1] });
 							if (ltblClientcode != null) { ldrExchmarginimport["UNIQUECLIENTCODE"] = ltblClientcode["Cpid"]; } else { ldrExchmarginimport["UNIQUECLIENTCODE"] = lastring[1]; }
-							larecordchangeid.Add(loLdcommon.gcFirmnumber);
-							laexchangecode.Add(tcExchangecode);
-							labooktypecode.Add(tcBooktypecode);
-							lanegotiatedsettlementnumber.Add(tnVallan);
-							launiqueclientcode.Add(Convert.ToString(lastring[1]));
-							launegotiatedquantity.Add(Convert.ToDouble(lcDummyDouble));
 							ljimportcount++; ltblExchangemarginfile.Rows.Add(ldrExchmarginimport);
 						}
 						// Records the import stats: total lines read, lines imported, file size in
 						// bytes and last write time. Both counters are equal here because any bad
 						// line returns first.
-						string lcWriteOUTputmessage = loLdcommon.setUserImportFilesstat(tdTransactiondate,
+						loLdcommon.setUserImportFilesstat(tdTransactiondate,
 							"FOMARGIN", tcMainFilename, tcExchangecode, tcBooktypecode,
 							tnVallan, lirecordcounter, ljimportcount, (new FileInfo(tcExchmarginfile)).Length,System.IO.File.GetLastWriteTime(tcExchmarginfile), 
 							0, 0.00);
@@ -308,7 +296,7 @@ namespace spanmargin {
 									laSpantogofalloutfile.Add(loLdcommon.gcFirmnumber);	
 									laSpantogofalloutexchangecode.Add(tcExchangecode);
 									laSpantogofalloutscripcode.Add(Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]));
-									laSpantogofalloutobligationdate.Add(Convert.ToDateTime(tdTransactiondate));
+									laSpantogofalloutobligationdate.Add(tdTransactiondate);
 									laSpantogofalloutamount.Add(Convert.ToDouble(ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"]));
 									laSpantogofalloutsettlementnumber.Add(Convert.ToInt32(ltblClientcodesandsegindicatorxpositiontable[ljCounter1]["RECORDNUMBER"]));
 								}
@@ -320,7 +308,7 @@ namespace spanmargin {
 								ltblSpantobelevied.Rows.Add(ldrpositiontoimport);
 								laSpantogofalloutfile.Add(loLdcommon.gcFirmnumber);	laSpantogofalloutexchangecode.Add(tcExchangecode);
 								laSpantogofalloutscripcode.Add(Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]));
-								laSpantogofalloutobligationdate.Add(Convert.ToDateTime(tdTransactiondate));
+								laSpantogofalloutobligationdate.Add(tdTransactiondate);
 								laSpantogofalloutamount.Add(Convert.ToDouble(ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"]));
 								laSpantogofalloutsettlementnumber.Add(0);
 							}
@@ -354,20 +342,13 @@ namespace spanmargin {
 								ltblSpantobelevied.Rows.Add(ldrpositiontoimport);
 								laSpantogofalloutfile.Add(loLdcommon.gcFirmnumber); laSpantogofalloutexchangecode.Add(tcExchangecode);
 								laSpantogofalloutscripcode.Add(Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["CPID"]));
-								laSpantogofalloutobligationdate.Add(Convert.ToDateTime(tdTransactiondate));
+								laSpantogofalloutobligationdate.Add(tdTransactiondate);
 								laSpantogofalloutamount.Add(lndummytoreverse);
 								laSpantogofalloutsettlementnumber.Add(0);
 							}
 						}
 					}
 				}
-
-				var laserialnostring = new System.Collections.Generic.List<string>();
-				var lafieldnamestring = new System.Collections.Generic.List<string>();
-				var lafieldvaluestring = new System.Collections.Generic.List<string>();
-				var launiquefieldnumber = new System.Collections.Generic.List<DateTime>();
-				var laradiobuttondropdown = new System.Collections.Generic.List<double>();
-				var lasettlementnumber = new System.Collections.Generic.List<int>();
 
 				// Everything after BeginTransaction is committed together or rolled back in the
 				// catch block.
@@ -384,8 +365,8 @@ namespace spanmargin {
 				loOraclecommand.Parameters.Clear();
 				loOraclecommand.Parameters.Add("tcFirmnumber", loLdcommon.gcFirmnumber);
 				loOraclecommand.Parameters.Add("tcExchcode", tcExchangecode);
-				OracleParameter ldOledbparam5 = loOraclecommand.Parameters.Add("tdSettdt", tdTransactiondate);
-				int lnoledbupdate = loOraclecommand.ExecuteNonQuery();
+				loOraclecommand.Parameters.Add("tdSettdt", tdTransactiondate);
+				loOraclecommand.ExecuteNonQuery();
 
 				// Skipped when no new client rows were built, which avoids an array bind with a
 				// count of zero.
@@ -402,7 +383,7 @@ namespace spanmargin {
 					// Array binding runs the UPDATE once per list element, so every bound array
 					// must have the same length as laSpantogofalloutfile; the lists are filled
 					// together for that reason.
-					loOraclecommand.ArrayBindCount = Convert.ToInt32(laSpantogofalloutfile.Count());
+					loOraclecommand.ArrayBindCount = laSpantogofalloutfile.Count;
 
 					// Char parameters are fixed length, so values shorter than 10 or 4 characters
 					// are blank padded when compared with the column.
@@ -420,9 +401,9 @@ namespace spanmargin {
 					loOraclecommand.Parameters.Add(ldbloledbFirmnumberserno);
 					loOraclecommand.Parameters.Add(ldbloledbExchangecode);
 					loOraclecommand.Parameters.Add(ldbloledbTradedate);
-					OracleParameter ldOledbparam111 = loOraclecommand.Parameters.Add(ldbloledbSettlementdate);
-					OracleParameter ldOledbparam2111 = loOraclecommand.Parameters.Add(ldbloledbMarginRate);
-					int lnoledbupdate1 = loOraclecommand.ExecuteNonQuery();
+					loOraclecommand.Parameters.Add(ldbloledbSettlementdate);
+					loOraclecommand.Parameters.Add(ldbloledbMarginRate);
+					loOraclecommand.ExecuteNonQuery();
 					ldbloledbFirmnumberserno?.Dispose(); ldbloledbExchangecode?.Dispose(); ldbloledbTradedate?.Dispose();
 					ldbloledbSettlementdate?.Dispose(); ldbloledbMarginRate?.Dispose();
 					ldbloledbFirmnumberserno = null; ldbloledbExchangecode = null; ldbloledbTradedate = null;
@@ -430,18 +411,6 @@ namespace spanmargin {
 				}
 
 				#region "Supersedes requirement"
-
-				laserialnostring.Clear();
-				lafieldnamestring.Clear();
-				lafieldvaluestring.Clear();
-				launiquefieldnumber.Clear();
-				laradiobuttondropdown.Clear();
-				lasettlementnumber.Clear();
-				laserialnostring = null;
-				lafieldnamestring = null;
-				lafieldvaluestring = null;
-				launiquefieldnumber = null;
-				laradiobuttondropdown = null;
 
 				//Commit the transaction
 				loOracletransaction.Commit();
@@ -454,8 +423,6 @@ namespace spanmargin {
 
 				#endregion
 
-				larecordchangeid?.Clear(); laexchangecode?.Clear(); labooktypecode?.Clear(); lanegotiatedsettlementnumber?.Clear(); launiqueclientcode?.Clear(); launegotiatedquantity?.Clear();
-				larecordchangeid = null; laexchangecode = null; labooktypecode = null; lanegotiatedsettlementnumber = null; launiqueclientcode = null; launegotiatedquantity = null;
 				laSpantogofalloutfile?.Clear(); laSpantogofalloutexchangecode?.Clear(); laSpantogofalloutscripcode?.Clear(); laSpantogofalloutobligationdate?.Clear();
 				laSpantogofalloutamount?.Clear(); laSpantogofalloutsettlementnumber?.Clear();
 				laSpantogofalloutfile = null; laSpantogofalloutexchangecode = null; laSpantogofalloutscripcode = null; laSpantogofalloutobligationdate = null;

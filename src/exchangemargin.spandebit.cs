@@ -29,7 +29,7 @@ namespace spanmargin
                     , lcOriginalvouchertype = string.Empty;
 
             DataTable loDatatable = null, loDatatable1 = null;
-            StreamWriter loSw = null, loSw1 = null;
+            StreamWriter loSw = null;
 
             int lnCount;
 
@@ -42,10 +42,8 @@ namespace spanmargin
                 // BEGIN - Check the database connection
                 if (loLdcommon.gcConn.State != ConnectionState.Open)
                 {
-#pragma warning disable CA1416
                     loLdcommon.gcErrormessage = "Database Connection lost...";
                     return false;
-#pragma warning restore CA1416
                 }
                 // END - Check the database connection
 
@@ -55,13 +53,11 @@ namespace spanmargin
                     // A 32-bit process on a 64-bit OS is refused before any file work.
                     if (Environment.Is64BitProcess == false)
                     {
-#pragma warning disable CA1416
                         loLdcommon.gcErrormessage = "You are using 64 Bit operating system with 32 Bit application...! So Utility may not work in this system, please contact support team...";
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
                             loLdcommon.gcConn.Close();
 
                         return false;
-#pragma warning restore CA1416
                     }
                 }
                 // A blank path falls back to the user's temp folder.
@@ -82,13 +78,11 @@ namespace spanmargin
 
                 if (File.Exists(tcXmlfile) == false)
                 {
-#pragma warning disable CA1416
                     loLdcommon.gcErrormessage = "File" + " " + tcXmlfile + " not found...!";
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                         loLdcommon.gcConn.Close();
 
                     return false;
-#pragma warning restore CA1416
                 }
 
 
@@ -96,13 +90,11 @@ namespace spanmargin
                 // as well as earlier ones.
                 if (DateTime.Compare(tdJournaldate, tdReversaldate) >= 0)
                 {
-#pragma warning disable CA1416
                     loLdcommon.gcErrormessage = "Journal Date should be before the Reversal Date...!";
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                         loLdcommon.gcConn.Close();
 
                     return false;
-#pragma warning restore CA1416
                 }
 
                 // Exportable data loaded into datatable for further use
@@ -114,7 +106,6 @@ namespace spanmargin
                 // When there are no data to save
                 if (loDatatable.Rows.Count == 0)
                 {
-#pragma warning disable CA1416
                     loLdcommon.gcErrormessage = "No data to Export...!";
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                         loLdcommon.gcConn.Close();
@@ -122,14 +113,12 @@ namespace spanmargin
                     loDatatable?.Dispose();
                     loDatatable = null;
                     return false;
-#pragma warning restore CA1416
                     
                 }
 
                 loDatatable.TableName = "ConsolidatedExcahge";
 
                 loDatatable1 = new DataTable();
-                loSw1 = null;
                 loSw = null;
 
                 // Filename along with the path created as per given name
@@ -166,7 +155,7 @@ namespace spanmargin
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("YEARMONTH", loLdcommon.gcFinancialyear));
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SERIESCODE", tcSeriescode));
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SERIESTAG", tcSeriestag));
-                        int lnNumberOfRecords = loLdcommon.moDataadapter.Fill(loDatatable1);
+                        loLdcommon.moDataadapter.Fill(loDatatable1);
                         // No matching series row means the firm, year, series code or tag are
                         // wrong; the partly written output file is closed and left on disk, and
                         // tcOutputfile stays null.
@@ -174,24 +163,18 @@ namespace spanmargin
                         {
                             if (loSw != null)
                                 loSw.Close();
-                            if (loSw1 != null)
-                                loSw1.Close();
 
-#pragma warning disable CA1416
                             loLdcommon.gcErrormessage = "Error in Series Code and Tag. Check with Accounts Firm Serieses...!";
                             if (loLdcommon.gcConn.State == ConnectionState.Open)
                                 loLdcommon.gcConn.Close();
 
                             loSw?.Dispose();
                             loSw = null;
-                            loSw1?.Dispose();
-                            loSw1 = null;
                             loDatatable1?.Dispose();
                             loDatatable1 = null;
                             loDatatable?.Dispose();
                             loDatatable = null;
                             return false;
-#pragma warning restore CA1416
                             
                         }
                         // The series row holds the next serial, so the number used here is one
@@ -233,24 +216,18 @@ namespace spanmargin
                         {
                             if (loSw != null)
                                 loSw.Close();
-                            if (loSw1 != null)
-                                loSw1.Close();
 
-#pragma warning disable CA1416
                             loLdcommon.gcErrormessage = "Error in Series Code and Tag. Check with Accounts Firm Serieses...!";
                             if (loLdcommon.gcConn.State == ConnectionState.Open)
                                 loLdcommon.gcConn.Close();
 
                             loSw?.Dispose();
                             loSw = null;
-                            loSw1?.Dispose();
-                            loSw1 = null;
                             loDatatable1?.Dispose();
                             loDatatable1 = null;
                             loDatatable?.Dispose();
                             loDatatable = null;
                             return false;
-#pragma warning restore CA1416
                             
 
                         }
@@ -275,8 +252,6 @@ namespace spanmargin
                     loSw.Close();
                 loSw?.Dispose();
                 loSw = null;
-                loSw1?.Dispose();
-                loSw1 = null;
                 loDatatable1?.Dispose();
                 loDatatable1 = null;
 
@@ -306,14 +281,10 @@ namespace spanmargin
                 {
                     if (System.Text.RegularExpressions.Regex.Match(loEx.StackTrace, ":line ").Index > 0)
                     {
-#pragma warning disable CS8604 // Possible null reference argument.
                         lcStrLinenum = Convert.ToString(loEx.StackTrace.Substring(loEx.StackTrace.IndexOf(":line ", 0) + 6));       
-#pragma warning restore CS8604 // Possible null reference argument.
                     }
                 }
-#pragma warning disable RS1035 // Do not use APIs banned for analyzers
                 loLdcommon.gcErrormessage = "Error: " + loEx.Message + Environment.NewLine + "Method: " + MethodBase.GetCurrentMethod().Name + " " + lcStrLinenum;
-#pragma warning restore RS1035 // Do not use APIs banned for analyzers
                 loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, loEx.StackTrace, loLdcommon.gcErrormessage, "", "ERROR", lcQuery);
                 // End - Error log
 
