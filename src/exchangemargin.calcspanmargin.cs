@@ -66,7 +66,7 @@ namespace spanmargin
             StreamReader loStreamreader = null;
             DataTable curSettlementmaster;
             int li_Settlementnumber;
-            DateTime lc_Settlementdate;
+            DateTime ld_Settlementdate;
             DataTable curCustodianmaster;
             DataTable loClientmaster;
             DataTable tmpclfilepositiontable;
@@ -77,10 +77,10 @@ namespace spanmargin
             List<DateTime> li_Datecol = new List<DateTime>();
             List<double> li_Spanmarginvalue = new List<double>();
             List<double> li_Exchangemarginvalue = new List<double>();
-            List<int> li_Customervarmargin = new List<int>();
-            List<double> li_Premiumvalue = new List<double>();
+            List<int> li_Assetcategory = new List<int>();
+            List<double> li_Activecontracts = new List<double>();
+            List<double> li_Originalmarginvalue = new List<double>();
             List<double> li_Additionalmarginvalue = new List<double>();
-            List<double> li_Deliverymarginvalue = new List<double>();
 
             List<string> FirmnumberColList = new List<string>();
             List<string> ExchangecodeColList = new List<string>();
@@ -147,9 +147,9 @@ namespace spanmargin
             OracleParameter loClientcodecol;
             OracleParameter loDatecol;
             OracleParameter loCustomervarmargin;
-            OracleParameter loPremiumvalue;
+            OracleParameter loActivecontracts;
 
-            bool tnSuccess1;
+            bool llSuccess;
 
 
             try
@@ -266,9 +266,9 @@ namespace spanmargin
                     return false;
                 }
 
-                // lc_Settlementdate is the date stamped on the settlement-dated half of each
+                // ld_Settlementdate is the date stamped on the settlement-dated half of each
                 // collateral posting pair built further down.
-                lc_Settlementdate = Convert.ToDateTime(curSettlementmaster.Rows[0]["SETTLMENTDATE"]);
+                ld_Settlementdate = Convert.ToDateTime(curSettlementmaster.Rows[0]["SETTLMENTDATE"]);
 
 
                 ////Reading Custodian Master - Start
@@ -326,20 +326,20 @@ namespace spanmargin
 
                 ////Client File Position Masters - Start
                 tmpclfilepositiontable = new DataTable();
-                tranpluspos.tranposplus loPCommon = new tranpluspos.tranposplus();
+                tranpluspos.tranposplus loNetposplus = new tranpluspos.tranposplus();
 
-                string tcFirmnumber = string.Empty;
-                string tcAssettype = string.Empty;
-                string tcMarkettypecode = string.Empty;
-                string tcInstrumentname = string.Empty;
-                string tcScripcode = string.Empty;
-                string tcOptiontype = string.Empty;
-                string tcCallorput = string.Empty;
-                string tcAssetcode = string.Empty;
+                string lctransactiondatefromto = string.Empty;
+                string lctransactiondaterange = string.Empty;
+                string lcsegindicator = string.Empty;
+                string lcordertype = string.Empty;
+                string lcbuysellindicator = string.Empty;
+                string lctradeaccounttype = string.Empty;
+                string lcuniqueclientcode = string.Empty;
+                string lcprogeneric = string.Empty;
 
                 // Quotes in the exchange and book type codes are doubled because both are spliced
                 // into the filter text. tnVallan is an int, so it needs no escaping.
-                tmpclfilepositiontable = loPCommon.cashplusfonetoutstandingposition(7, tcFirmnumber, tcAssettype, tcMarkettypecode, tcInstrumentname, tcScripcode, tcOptiontype, tcCallorput, " WHERE instrumentmaster.exchangecode='" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "' and instrumentmaster.booktypecode='" + (tcBooktypecode ?? string.Empty).Replace("'", "''") + "' and outstandingposition.VALLAN='" + tnVallan + "' ", loLdcommon, tcAssetcode, true, false, false);
+                tmpclfilepositiontable = loNetposplus.cashplusfonetoutstandingposition(7, lctransactiondatefromto, lctransactiondaterange, lcsegindicator, lcordertype, lcbuysellindicator, lctradeaccounttype, lcuniqueclientcode, " WHERE instrumentmaster.exchangecode='" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "' and instrumentmaster.booktypecode='" + (tcBooktypecode ?? string.Empty).Replace("'", "''") + "' and outstandingposition.VALLAN='" + tnVallan + "' ", loLdcommon, lcprogeneric, true, false, false);
 
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
@@ -368,10 +368,10 @@ namespace spanmargin
                 li_Datecol = new List<DateTime>();
                 li_Spanmarginvalue = new List<double>();
                 li_Exchangemarginvalue = new List<double>();
-                li_Customervarmargin = new List<int>();
-                li_Premiumvalue = new List<double>();
+                li_Assetcategory = new List<int>();
+                li_Activecontracts = new List<double>();
+                li_Originalmarginvalue = new List<double>();
                 li_Additionalmarginvalue = new List<double>();
-                li_Deliverymarginvalue = new List<double>();
 
                 FirmnumberColList = new List<string>();
                 ExchangecodeColList = new List<string>();
@@ -464,89 +464,88 @@ namespace spanmargin
 
                         // A client in the SPAN file but absent from the client master produces no
                         // rows and no postings.
-                        var loSpanclientfile = loClientmaster.Rows.Find(new object[] { tcClicode });
-                        if (loSpanclientfile != null)
+                        var loClientrow = loClientmaster.Rows.Find(new object[] { tcClicode });
+                        if (loClientrow != null)
                         {
-                            // c1 is the absolute exchange (VAR) margin, and it is added only for
+                            // lnVarmargin is the absolute exchange (VAR) margin, and it is added only for
                             // clients whose SBMCODE is "1". For example, a MARGIN_VAR of -200
-                            // gives c1 = 200; any other SBMCODE gives 0.
-                            var c1 = Convert.ToString(loSpanclientfile["SBMCODE"]) == "1" ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) : 0;
+                            // gives lnVarmargin = 200; any other SBMCODE gives 0.
+                            var lnVarmargin = Convert.ToString(loClientrow["SBMCODE"]) == "1" ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) : 0;
 
                             DataRow loNClientScripRow = curClientscripspantobelevied.NewRow();
                             loNClientScripRow["EXCHANGECODE"] = tcExchangecode;
-                            loNClientScripRow["CLICODE"] = loSpanclientfile["CLICODE"];
-                            // The scrip margin is SPAN plus the extra-margin percentage plus c1,
+                            loNClientScripRow["CLICODE"] = loClientrow["CLICODE"];
+                            // The scrip margin is SPAN plus the extra-margin percentage plus lnVarmargin,
                             // with the extras applied only when SBMCODE is "1". For example,
-                            // MARGIN_VALUE 1000 with tnExtramargin 10 and c1 200 gives 1000 + 100
+                            // MARGIN_VALUE 1000 with tnExtramargin 10 and lnVarmargin 200 gives 1000 + 100
                             // + 200 = 1300.
-                            loNClientScripRow["SCRIP_MARGIN_VALUE"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loSpanclientfile["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0) + c1;
+                            loNClientScripRow["SCRIP_MARGIN_VALUE"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loClientrow["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0) + lnVarmargin;
                             loNClientScripRow["CALCDATE"] = tdTransactiondate;
                             loNClientScripRow["CUSTOMERVARMARGIN"] = 0;
                             // MUDRAREQD starts at 0, so the free-margin pass below subtracts
                             // nothing for these rows.
                             loNClientScripRow["MUDRAREQD"] = 0;
-                            loNClientScripRow["ACTIVECONTRACTS"] = loSpanclientfile["ACTIVECONTRACTS"];
+                            loNClientScripRow["ACTIVECONTRACTS"] = loClientrow["ACTIVECONTRACTS"];
                             loNClientScripRow["ASSETCATEGORY"] = 0;
                             curClientscripspantobelevied.Rows.Add(loNClientScripRow);
 
-                            var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loSpanclientfile["CLICODE"]) + "'");
+                            var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loClientrow["CLICODE"]) + "'");
                             if (loNewRows.Length != 0)
                             {
                                 // The total net quantity is the divisor that spreads the client's
                                 // margin across positions in proportion to each position's
                                 // NPLTRADEQTY.
-                                double Totalntpltradeqty = 0;
+                                double Totalnpltradeqty = 0;
 
                                 // //'finding total net position
 
                                 for (int il = 0; il <= loNewRows.Length - 1; il++)
                                 {
-                                    Totalntpltradeqty += Convert.ToDouble(loNewRows[il]["NPLTRADEQTY"]);
+                                    Totalnpltradeqty += Convert.ToDouble(loNewRows[il]["NPLTRADEQTY"]);
                                 }
 
                                 for (int ik = 0; ik <= loNewRows.Length - 1; ik++)
                                 {
 
-                                    var loNewClientScripRow2 = curSpantobelevied.NewRow();
-                                    loNewClientScripRow2["FIRMNUMBER"] = loLdcommon.gcFirmnumber;
-                                    loNewClientScripRow2["EXCHANGECODE"] = tcExchangecode;
-                                    loNewClientScripRow2["CLICODE"] = loSpanclientfile["CLICODE"];
-                                    loNewClientScripRow2["CALCDATE"] = tdTransactiondate;
+                                    var loNewClientSpanRow = curSpantobelevied.NewRow();
+                                    loNewClientSpanRow["FIRMNUMBER"] = loLdcommon.gcFirmnumber;
+                                    loNewClientSpanRow["EXCHANGECODE"] = tcExchangecode;
+                                    loNewClientSpanRow["CLICODE"] = loClientrow["CLICODE"];
+                                    loNewClientSpanRow["CALCDATE"] = tdTransactiondate;
                                     // Each position's share is (MARGIN_VALUE plus the extra
                                     // percent) × qty / total. With a base of 1100 and quantities
                                     // 30 and 70, the shares are 330 and 770. A total of 0 divides
                                     // by 1 instead, so every position then receives margin × its
                                     // own qty.
-                                    loNewClientScripRow2["MARGIN_VALUE"] = (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loSpanclientfile["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0)) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalntpltradeqty != 0) ? Totalntpltradeqty : 1);
+                                    loNewClientSpanRow["MARGIN_VALUE"] = (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loClientrow["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0)) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1);
                                     // The exchange margin is spread only when SBMCODE is "1" and
                                     // MARGIN_VAR is non-zero. It uses the absolute value, so a
                                     // negative file value still produces a positive charge.
-                                    loNewClientScripRow2["MARGIN_VAR"] = (Convert.ToString(loSpanclientfile["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalntpltradeqty != 0) ? Totalntpltradeqty : 1) : 0;
-                                    loNewClientScripRow2["ASSETCATEGORY"] = loNewRows[ik]["ASSETCATEGORY"];
-                                    loNewClientScripRow2["ACTIVECONTRACTS"] = 0;
+                                    loNewClientSpanRow["MARGIN_VAR"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1) : 0;
+                                    loNewClientSpanRow["ASSETCATEGORY"] = loNewRows[ik]["ASSETCATEGORY"];
+                                    loNewClientSpanRow["ACTIVECONTRACTS"] = 0;
                                     // MARGIN_ORIGINAL holds the SPAN share without the
                                     // extra-margin percentage, kept for comparison with
                                     // MARGIN_VALUE.
-                                    loNewClientScripRow2["MARGIN_ORIGINAL"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalntpltradeqty != 0) ? Totalntpltradeqty : 1);
-                                    loNewClientScripRow2["MARGIN_ADDITIONAL"] = (Convert.ToString(loSpanclientfile["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalntpltradeqty != 0) ? Totalntpltradeqty : 1) : 0;
-                                    curSpantobelevied.Rows.Add(loNewClientScripRow2);
+                                    loNewClientSpanRow["MARGIN_ORIGINAL"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1);
+                                    loNewClientSpanRow["MARGIN_ADDITIONAL"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1) : 0;
+                                    curSpantobelevied.Rows.Add(loNewClientSpanRow);
                                     // Every li_ list gains exactly one element per row added here.
                                     // The array bind later needs every list at the same length.
                                     li_Firmnumbercol.Add(loLdcommon.gcFirmnumber);
                                     li_Exchangecodecol.Add(tcExchangecode);
-                                    li_Clientcodecol.Add(Convert.ToString(loSpanclientfile["CLICODE"]));
+                                    li_Clientcodecol.Add(Convert.ToString(loClientrow["CLICODE"]));
                                     li_Datecol.Add(tdTransactiondate);
-                                    li_Spanmarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VALUE"]));
-                                    li_Exchangemarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VAR"]));
-                                    // li_Customervarmargin carries the position's ASSETCATEGORY,
-                                    // not a VAR figure. It is bound to the customer VAR margin
+                                    li_Spanmarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_VALUE"]));
+                                    li_Exchangemarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_VAR"]));
+                                    // li_Assetcategory is bound to the customer VAR margin
                                     // parameter further down.
-                                    li_Customervarmargin.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
-                                    // ACTIVECONTRACTS was just set to 0, so every premium value
+                                    li_Assetcategory.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
+                                    // ACTIVECONTRACTS was just set to 0, so every value
                                     // bound from this list is 0.
-                                    li_Premiumvalue.Add(Convert.ToDouble(loNewClientScripRow2["ACTIVECONTRACTS"]));
-                                    li_Additionalmarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_ORIGINAL"]));
-                                    li_Deliverymarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_ADDITIONAL"]));
+                                    li_Activecontracts.Add(Convert.ToDouble(loNewClientSpanRow["ACTIVECONTRACTS"]));
+                                    li_Originalmarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_ORIGINAL"]));
+                                    li_Additionalmarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_ADDITIONAL"]));
                                 }
                             }
                             else
@@ -554,31 +553,31 @@ namespace spanmargin
                                 // A client with no open position gets a single unsplit row. It
                                 // carries the full SPAN plus extra and asset category 0, so its
                                 // margin is still posted.
-                                var loNewClientScripRow2 = curSpantobelevied.NewRow();
-                                loNewClientScripRow2["FIRMNUMBER"] = loLdcommon.gcFirmnumber;
-                                loNewClientScripRow2["EXCHANGECODE"] = tcExchangecode;
-                                loNewClientScripRow2["CLICODE"] = loSpanclientfile["CLICODE"];
-                                loNewClientScripRow2["CALCDATE"] = tdTransactiondate;
-                                loNewClientScripRow2["MARGIN_VALUE"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loSpanclientfile["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0);
-                                loNewClientScripRow2["MARGIN_VAR"] = (Convert.ToString(loSpanclientfile["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) : 0;
-                                loNewClientScripRow2["ASSETCATEGORY"] = 0;
-                                loNewClientScripRow2["ACTIVECONTRACTS"] = 0;
+                                var loNewClientSpanRow = curSpantobelevied.NewRow();
+                                loNewClientSpanRow["FIRMNUMBER"] = loLdcommon.gcFirmnumber;
+                                loNewClientSpanRow["EXCHANGECODE"] = tcExchangecode;
+                                loNewClientSpanRow["CLICODE"] = loClientrow["CLICODE"];
+                                loNewClientSpanRow["CALCDATE"] = tdTransactiondate;
+                                loNewClientSpanRow["MARGIN_VALUE"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loClientrow["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0);
+                                loNewClientSpanRow["MARGIN_VAR"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) : 0;
+                                loNewClientSpanRow["ASSETCATEGORY"] = 0;
+                                loNewClientSpanRow["ACTIVECONTRACTS"] = 0;
                                 // In this branch MARGIN_ORIGINAL includes the extra-margin
                                 // percentage, unlike the per-position branch above.
-                                loNewClientScripRow2["MARGIN_ORIGINAL"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loSpanclientfile["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0);
-                                loNewClientScripRow2["MARGIN_ADDITIONAL"] = (Convert.ToString(loSpanclientfile["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) : 0;
-                                curSpantobelevied.Rows.Add(loNewClientScripRow2);
+                                loNewClientSpanRow["MARGIN_ORIGINAL"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loClientrow["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0);
+                                loNewClientSpanRow["MARGIN_ADDITIONAL"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) : 0;
+                                curSpantobelevied.Rows.Add(loNewClientSpanRow);
 
                                 li_Firmnumbercol.Add(loLdcommon.gcFirmnumber);
                                 li_Exchangecodecol.Add(tcExchangecode);
-                                li_Clientcodecol.Add(Convert.ToString(loSpanclientfile["CLICODE"]));
+                                li_Clientcodecol.Add(Convert.ToString(loClientrow["CLICODE"]));
                                 li_Datecol.Add(tdTransactiondate);
-                                li_Spanmarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VALUE"]));
-                                li_Exchangemarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_VAR"]));
-                                li_Customervarmargin.Add(0);
-                                li_Premiumvalue.Add(Convert.ToDouble(loNewClientScripRow2["ACTIVECONTRACTS"]));
-                                li_Additionalmarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_ORIGINAL"]));
-                                li_Deliverymarginvalue.Add(Convert.ToDouble(loNewClientScripRow2["MARGIN_ADDITIONAL"]));
+                                li_Spanmarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_VALUE"]));
+                                li_Exchangemarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_VAR"]));
+                                li_Assetcategory.Add(0);
+                                li_Activecontracts.Add(Convert.ToDouble(loNewClientSpanRow["ACTIVECONTRACTS"]));
+                                li_Originalmarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_ORIGINAL"]));
+                                li_Additionalmarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_ADDITIONAL"]));
 
                             }
                         }
@@ -895,12 +894,12 @@ namespace spanmargin
                 // new rows and the reverse margin rows.
                 for (int lnLoop3 =0; lnLoop3 <= curClientscripspantobelevied.Rows.Count - 1; lnLoop3++)
                 {
-                    DataRow checkfreemargin = loClientmaster.Rows.Find(new object[] { curClientscripspantobelevied.Rows[lnLoop3]["CLICODE"] });
-                    if (checkfreemargin != null)
+                    DataRow loClientrow = loClientmaster.Rows.Find(new object[] { curClientscripspantobelevied.Rows[lnLoop3]["CLICODE"] });
+                    if (loClientrow != null)
                     {
                         // Collateral postings and benefit credits are built only for clients whose
                         // SBMCODE is "1".
-                        if (Convert.ToString(checkfreemargin["SBMCODE"]) == "1")
+                        if (Convert.ToString(loClientrow["SBMCODE"]) == "1")
                         {
                             // The margin still to be covered is the scrip margin less MUDRAREQD.
                             // For new rows MUDRAREQD is 0, so it equals SCRIP_MARGIN_VALUE.
@@ -910,12 +909,12 @@ namespace spanmargin
                             {
                                 // Clients flagged LOSSMARGINTODELIVERY = "1" never receive a
                                 // benefit credit, even when benefit crediting is on.
-                                if (Convert.ToString(checkfreemargin["LOSSMARGINTODELIVERY"]) != "1")
+                                if (Convert.ToString(loClientrow["LOSSMARGINTODELIVERY"]) != "1")
                                 {
-                                    var curbenberail = curBenmargins.Rows.Find(new object[] { curClientscripspantobelevied.Rows[lnLoop3]["CLICODE"] });
-                                    if (curbenberail != null)
+                                    var curBenmarginrow = curBenmargins.Rows.Find(new object[] { curClientscripspantobelevied.Rows[lnLoop3]["CLICODE"] });
+                                    if (curBenmarginrow != null)
                                     {
-                                        double curbenmval = Convert.ToDouble(curbenberail["SPTOVAL"]);
+                                        double curbenmval = Convert.ToDouble(curBenmarginrow["SPTOVAL"]);
                                         // A negative benefit value is treated as 0, so a benefit
                                         // can only reduce the margin.
                                         curbenmval = curbenmval < 0 ? 0 : curbenmval;
@@ -937,7 +936,7 @@ namespace spanmargin
                                         // AVAILBENMARGINS is written into curBenmargins, which the
                                         // caller receives as tblCollateralused; the column is added
                                         // after the benefit query's fill.
-                                        curbenberail["AVAILBENMARGINS"] = trueAdjustedbenmargin;
+                                        curBenmarginrow["AVAILBENMARGINS"] = trueAdjustedbenmargin;
                                         li_Firmnumbercol2.Add(loLdcommon.gcFirmnumber);
                                         li_Exchangecodecol2.Add(tcExchangecode);
                                         li_Clientcodecol2.Add(Convert.ToString(curClientscripspantobelevied.Rows[lnLoop3]["CLICODE"]));
@@ -957,58 +956,58 @@ namespace spanmargin
                             // client fully covered by benefit gets none.
                             if (Checkingtotalmargin > 0)
                             {
-                                var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(checkfreemargin["CLICODE"]) + "'");
+                                var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loClientrow["CLICODE"]) + "'");
                                 if (loNewRows.Length != 0)
                                 {
-                                    double Totalntpltradeqty = 0;
+                                    double Totalnpltradeqty = 0;
                                     for (int il = 0; il <= loNewRows.Length - 1; il++)
                                     {
-                                        Totalntpltradeqty += Convert.ToDouble(loNewRows[il]["NPLTRADEQTY"]);
+                                        Totalnpltradeqty += Convert.ToDouble(loNewRows[il]["NPLTRADEQTY"]);
                                     }
 
                                     for (int ik = 0; ik <= loNewRows.Length - 1; ik++)
                                     {
                                         double tmpNumber = 0;
-                                        if (Totalntpltradeqty != 0)
+                                        if (Totalnpltradeqty != 0)
                                         {
                                             // The remainder is split by net quantity in the same
                                             // way as the SPAN share. A total of 0 gives every
                                             // position the whole remainder.
-                                            tmpNumber = Checkingtotalmargin * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / Totalntpltradeqty;
+                                            tmpNumber = Checkingtotalmargin * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / Totalnpltradeqty;
                                         }
                                         else
                                         {
                                             tmpNumber = Checkingtotalmargin;
                                         }
-                                        var tmpTnumber = tmpNumber;
+                                        var tmpUnscalednumber = tmpNumber;
 
                                         // The amount is scaled so that the stored value stays at
                                         // or below about 99999.99, with the multiplier recording
                                         // the scale. For example, 250000 becomes 2500 × 100, and
                                         // 12345678.9 becomes 1234.5679 × 10000.
-                                        double tmpNumberBelow = 0;
+                                        double tmpMultiplier = 0;
                                         if (tmpNumber <= 99999.99)
                                         {
-                                            tmpNumberBelow = 1;
+                                            tmpMultiplier = 1;
                                         }
                                         else if (tmpNumber <= 9999999.99)
                                         {
                                             tmpNumber = tmpNumber / 100;
                                             tmpNumber = Math.Round(tmpNumber, 4);
-                                            tmpNumberBelow = 100;
+                                            tmpMultiplier = 100;
                                         }
                                         else
                                         {
                                             tmpNumber = tmpNumber / 10000;
                                             tmpNumber = Math.Round(tmpNumber, 4);
-                                            tmpNumberBelow = 10000;
+                                            tmpMultiplier = 10000;
                                         }
                                         // emargin is the rounding residue lost to the 4-decimal
                                         // round. For 12345678.9 it is 12345678.9 − 1234.5679 ×
                                         // 10000 = −0.1. When the amount needs no scaling it is 0.
-                                        double emargin = tmpTnumber - (tmpNumberBelow * tmpNumber);
+                                        double emargin = tmpUnscalednumber - (tmpMultiplier * tmpNumber);
 
-                                        var tmpspanmargins = new DataTable();
+                                        var tmpCollmarginrate = new DataTable();
 
                                         // The rate query is re-run for every position. Rows[0]
                                         // throws if it returns nothing, and that rolls the whole
@@ -1020,11 +1019,11 @@ namespace spanmargin
 
                                         loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("tcFirmnumber", loLdcommon.gcFirmnumber));
-                                        loLdcommon.moDataadapter.Fill(tmpspanmargins);
+                                        loLdcommon.moDataadapter.Fill(tmpCollmarginrate);
 
                                         // This repeats the SBMCODE test of the enclosing branch,
                                         // so it is always true here.
-                                        if (Convert.ToString(checkfreemargin["SBMCODE"]) == "1")
+                                        if (Convert.ToString(loClientrow["SBMCODE"]) == "1")
                                         {
                                             // Each position yields a pair of postings: one dated
                                             // with the transaction date and Vallan, the other with
@@ -1034,81 +1033,81 @@ namespace spanmargin
                                             if (tcExchangeOperation.Trim() == "SPAN/NORMAL")
                                             {
                                                 FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
-                                                MarginspanpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                                CollmarginpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                                MarginspanpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                                CollmarginpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                                 ExchangecodeColList40.Add(tcExchangecode);
                                                 BooktypecodeColList40.Add(tcBooktypecode);
                                                 VallanColList40.Add(tnVallan);
                                                 DateColList40.Add(tdTransactiondate);
                                                 CollcategoryColList40.Add("");
-                                                ClientcodeColList40.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                                MultiplierColList40.Add(tmpNumberBelow);
+                                                ClientcodeColList40.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                                MultiplierColList40.Add(tmpMultiplier);
                                                 CollateraltypeColList40.Add("");
                                                 MarginvalueColList40.Add(tmpNumber);
                                                 AvailmarginvalueColList40.Add(tmpNumber);
                                                 SegmentcodeColList40.Add("");
                                                 SeriescodeColList40.Add("");
-                                                ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                                ClientgroupColList40.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                                 AssetcategoryColList40.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 // The residue is positive in one list and negated in
                                                 // its pair, so the two postings sum to zero on the
                                                 // residue.
                                                 ExcessmarginColList40.Add(emargin);
                                                 FirmnumberColList41.Add(loLdcommon.gcFirmnumber);
-                                                MarginspanpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                                CollmarginpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                                MarginspanpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                                CollmarginpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                                 ExchangecodeColList41.Add(tcExchangecode);
                                                 BooktypecodeColList41.Add(tcBooktypecode);
                                                 VallanColList41.Add(li_Settlementnumber);
-                                                DateColList41.Add(lc_Settlementdate);
+                                                DateColList41.Add(ld_Settlementdate);
                                                 CollcategoryColList41.Add("");
-                                                ClientcodeColList41.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                                MultiplierColList41.Add(tmpNumberBelow);
+                                                ClientcodeColList41.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                                MultiplierColList41.Add(tmpMultiplier);
                                                 CollateraltypeColList41.Add("");
                                                 MarginvalueColList41.Add(tmpNumber);
                                                 AvailmarginvalueColList41.Add(tmpNumber);
                                                 SegmentcodeColList41.Add("");
                                                 SeriescodeColList41.Add("");
-                                                ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                                ClientgroupColList41.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                                 AssetcategoryColList41.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList41.Add(emargin * -1);
                                             }
                                             else
                                             {
                                                 FirmnumberColList41.Add(loLdcommon.gcFirmnumber);
-                                                MarginspanpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                                CollmarginpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                                MarginspanpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                                CollmarginpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                                 ExchangecodeColList41.Add(tcExchangecode);
                                                 BooktypecodeColList41.Add(tcBooktypecode);
                                                 VallanColList41.Add(tnVallan);
                                                 DateColList41.Add(tdTransactiondate);
                                                 CollcategoryColList41.Add("");
-                                                ClientcodeColList41.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                                MultiplierColList41.Add(tmpNumberBelow);
+                                                ClientcodeColList41.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                                MultiplierColList41.Add(tmpMultiplier);
                                                 CollateraltypeColList41.Add("");
                                                 MarginvalueColList41.Add(tmpNumber);
                                                 AvailmarginvalueColList41.Add(tmpNumber);
                                                 SegmentcodeColList41.Add("");
                                                 SeriescodeColList41.Add("");
-                                                ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                                ClientgroupColList41.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                                 AssetcategoryColList41.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList41.Add(emargin);
                                                 FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
-                                                MarginspanpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                                CollmarginpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                                MarginspanpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                                CollmarginpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                                 ExchangecodeColList40.Add(tcExchangecode);
                                                 BooktypecodeColList40.Add(tcBooktypecode);
                                                 VallanColList40.Add(li_Settlementnumber);
-                                                DateColList40.Add(lc_Settlementdate);
+                                                DateColList40.Add(ld_Settlementdate);
                                                 CollcategoryColList40.Add("");
-                                                ClientcodeColList40.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                                MultiplierColList40.Add(tmpNumberBelow);
+                                                ClientcodeColList40.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                                MultiplierColList40.Add(tmpMultiplier);
                                                 CollateraltypeColList40.Add("");
                                                 MarginvalueColList40.Add(tmpNumber);
                                                 AvailmarginvalueColList40.Add(tmpNumber);
                                                 SegmentcodeColList40.Add("");
                                                 SeriescodeColList40.Add("");
-                                                ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                                ClientgroupColList40.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                                 AssetcategoryColList40.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList40.Add(emargin * -1);
                                             }
@@ -1120,31 +1119,31 @@ namespace spanmargin
                                     // A client with no open position posts the whole remainder as
                                     // one pair, with asset category 0.
                                     double tmpNumber = Checkingtotalmargin;
-                                    var tmpTnumber = tmpNumber;
+                                    var tmpUnscalednumber = tmpNumber;
 
-                                    double tmpNumberBelow = 0;
+                                    double tmpMultiplier = 0;
                                     // The same scaling rule as for positions: at most 99999.99
                                     // stays unscaled, at most 9999999.99 uses multiplier 100,
                                     // anything larger uses 10000.
                                     if (tmpNumber <= 99999.99)
                                     {
-                                        tmpNumberBelow = 1;
+                                        tmpMultiplier = 1;
                                     }
                                     else if (tmpNumber <= 9999999.99)
                                     {
                                         tmpNumber = tmpNumber / 100;
                                         tmpNumber = Math.Round(tmpNumber, 4);
-                                        tmpNumberBelow = 100;
+                                        tmpMultiplier = 100;
                                     }
                                     else
                                     {
                                         tmpNumber = tmpNumber / 10000;
                                         tmpNumber = Math.Round(tmpNumber, 4);
-                                        tmpNumberBelow = 10000;
+                                        tmpMultiplier = 10000;
                                     }
-                                    double emargin = tmpTnumber - (tmpNumberBelow * tmpNumber);
+                                    double emargin = tmpUnscalednumber - (tmpMultiplier * tmpNumber);
 
-                                    var tmpspanmargins = new DataTable();
+                                    var tmpCollmarginrate = new DataTable();
 
                                     lcSql = " Select MARGINSPANPERCENTAGE,COLLMARGINPERCENTAGESPAN from ";
                                     lcSql += " SPANMARGIN.COLLMARGINRATE WHERE FIRMNUMBER=:tcFirmnumber ";
@@ -1153,85 +1152,85 @@ namespace spanmargin
 
                                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                                     loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("tcFirmnumber", loLdcommon.gcFirmnumber));
-                                    loLdcommon.moDataadapter.Fill(tmpspanmargins);
+                                    loLdcommon.moDataadapter.Fill(tmpCollmarginrate);
 
-                                    if (Convert.ToString(checkfreemargin["SBMCODE"]) == "1")
+                                    if (Convert.ToString(loClientrow["SBMCODE"]) == "1")
                                     {
                                         if (tcExchangeOperation.Trim() == "SPAN/NORMAL")
                                         {
                                             FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
-                                            MarginspanpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                            CollmarginpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                            MarginspanpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                            CollmarginpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                             ExchangecodeColList40.Add(tcExchangecode);
                                             BooktypecodeColList40.Add(tcBooktypecode);
                                             VallanColList40.Add(tnVallan);
                                             DateColList40.Add(tdTransactiondate);
                                             CollcategoryColList40.Add("");
-                                            ClientcodeColList40.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                            MultiplierColList40.Add(tmpNumberBelow);
+                                            ClientcodeColList40.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                            MultiplierColList40.Add(tmpMultiplier);
                                             CollateraltypeColList40.Add("");
                                             MarginvalueColList40.Add(tmpNumber);
                                             AvailmarginvalueColList40.Add(tmpNumber);
                                             SegmentcodeColList40.Add("");
                                             SeriescodeColList40.Add("");
-                                            ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                            ClientgroupColList40.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                             AssetcategoryColList40.Add(0);
                                             ExcessmarginColList40.Add(emargin);
                                             FirmnumberColList41.Add(loLdcommon.gcFirmnumber);
-                                            MarginspanpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                            CollmarginpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                            MarginspanpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                            CollmarginpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                             ExchangecodeColList41.Add(tcExchangecode);
                                             BooktypecodeColList41.Add(tcBooktypecode);
                                             VallanColList41.Add(li_Settlementnumber);
-                                            DateColList41.Add(lc_Settlementdate);
+                                            DateColList41.Add(ld_Settlementdate);
                                             CollcategoryColList41.Add("");
-                                            ClientcodeColList41.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                            MultiplierColList41.Add(tmpNumberBelow);
+                                            ClientcodeColList41.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                            MultiplierColList41.Add(tmpMultiplier);
                                             CollateraltypeColList41.Add("");
                                             MarginvalueColList41.Add(tmpNumber);
                                             AvailmarginvalueColList41.Add(tmpNumber);
                                             SegmentcodeColList41.Add("");
                                             SeriescodeColList41.Add("");
-                                            ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                            ClientgroupColList41.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                             AssetcategoryColList41.Add(0);
                                             ExcessmarginColList41.Add(emargin * -1);
                                         }
                                         else
                                         {
                                             FirmnumberColList41.Add(loLdcommon.gcFirmnumber);
-                                            MarginspanpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                            CollmarginpercentageColList41.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                            MarginspanpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                            CollmarginpercentageColList41.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                             ExchangecodeColList41.Add(tcExchangecode);
                                             BooktypecodeColList41.Add(tcBooktypecode);
                                             VallanColList41.Add(tnVallan);
                                             DateColList41.Add(tdTransactiondate);
                                             CollcategoryColList41.Add("");
-                                            ClientcodeColList41.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                            MultiplierColList41.Add(tmpNumberBelow);
+                                            ClientcodeColList41.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                            MultiplierColList41.Add(tmpMultiplier);
                                             CollateraltypeColList41.Add("");
                                             MarginvalueColList41.Add(tmpNumber);
                                             AvailmarginvalueColList41.Add(tmpNumber);
                                             SegmentcodeColList41.Add("");
                                             SeriescodeColList41.Add("");
-                                            ClientgroupColList41.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                            ClientgroupColList41.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                             AssetcategoryColList41.Add(0);
                                             ExcessmarginColList41.Add(emargin);
                                             FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
-                                            MarginspanpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["MARGINSPANPERCENTAGE"]));
-                                            CollmarginpercentageColList40.Add(Convert.ToDouble(tmpspanmargins.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
+                                            MarginspanpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
+                                            CollmarginpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["COLLMARGINPERCENTAGESPAN"]));
                                             ExchangecodeColList40.Add(tcExchangecode);
                                             BooktypecodeColList40.Add(tcBooktypecode);
                                             VallanColList40.Add(li_Settlementnumber);
-                                            DateColList40.Add(lc_Settlementdate);
+                                            DateColList40.Add(ld_Settlementdate);
                                             CollcategoryColList40.Add("");
-                                            ClientcodeColList40.Add(Convert.ToString(checkfreemargin["CLICODE"]));
-                                            MultiplierColList40.Add(tmpNumberBelow);
+                                            ClientcodeColList40.Add(Convert.ToString(loClientrow["CLICODE"]));
+                                            MultiplierColList40.Add(tmpMultiplier);
                                             CollateraltypeColList40.Add("");
                                             MarginvalueColList40.Add(tmpNumber);
                                             AvailmarginvalueColList40.Add(tmpNumber);
                                             SegmentcodeColList40.Add("");
                                             SeriescodeColList40.Add("");
-                                            ClientgroupColList40.Add(Convert.ToString(checkfreemargin["CLIENTGROUP"]));
+                                            ClientgroupColList40.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
                                             AssetcategoryColList40.Add(0);
                                             ExcessmarginColList40.Add(emargin * -1);
                                         }
@@ -1288,7 +1287,7 @@ namespace spanmargin
                     loCmd.ExecuteNonQuery();
                 }
 
-                loPremiumvalue = new OracleParameter("li_Premiumvalue", OracleDbType.Double, 1, ParameterDirection.Input);
+                loActivecontracts = new OracleParameter("li_Activecontracts", OracleDbType.Double, 1, ParameterDirection.Input);
                 // The per-position SPAN rows are inserted only on a full run. A store-only run
                 // writes just the per-scrip file rows below.
                 if (li_Firmnumbercol.Count != 0 && tnOnlystorespan == 0)
@@ -1297,7 +1296,7 @@ namespace spanmargin
                     lcSql = "INSERT INTO SPANMARGIN.CLIENTSPANMARGIN (FIRMNUMBER,EXCHANGECODE,CLICODE,CALCDATE,MARGIN_VALUE,MARGIN_VAR,";
                     lcSql += "ASSETCATEGORY,ACTIVECONTRACTS,MARGIN_ORIGINAL,MARGIN_ADDITIONAL)";
                     lcSql += " VALUES (:li_Firmnumbercol,:li_Exchangecodecol,:li_Clientcodecol,:li_Datecol,:li_Spanmarginvalue,:li_Exchangemarginvalue,";
-                    lcSql += ":li_Customervarmargin,:li_Premiumvalue,:li_Additionalmarginvalue,:li_Deliverymarginvalue)";
+                    lcSql += ":li_Customervarmargin,:li_Activecontracts,:li_Originalmarginvalue,:li_Additionalmarginvalue)";
                     lcSql += "";
 
                     loCmd.CommandText = lcSql;
@@ -1306,8 +1305,8 @@ namespace spanmargin
                     loCmd.ArrayBindCount = Convert.ToInt16(li_Firmnumbercol.Count);
                     OracleParameter loSpanmarginvalue = new OracleParameter("li_Spanmarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
                     OracleParameter loExchangemarginvalue = new OracleParameter("li_Exchangemarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loOriginalmarginvalue = new OracleParameter("li_Originalmarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
                     OracleParameter loAdditionalmarginvalue = new OracleParameter("li_Additionalmarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
-                    OracleParameter loDeliverymarginvalue = new OracleParameter("li_Deliverymarginvalue", OracleDbType.Double, 1, ParameterDirection.Input);
 
                     loFirmnumbercol.Value = li_Firmnumbercol.ToArray();
                     loExchangecodecol.Value = li_Exchangecodecol.ToArray();
@@ -1316,10 +1315,10 @@ namespace spanmargin
                     loSpanmarginvalue.Value = li_Spanmarginvalue.ToArray();
                     loExchangemarginvalue.Value = li_Exchangemarginvalue.ToArray();
                     // The bound value is the asset category list, not a VAR margin.
-                    loCustomervarmargin.Value = li_Customervarmargin.ToArray();
-                    loPremiumvalue.Value = li_Premiumvalue.ToArray();
+                    loCustomervarmargin.Value = li_Assetcategory.ToArray();
+                    loActivecontracts.Value = li_Activecontracts.ToArray();
+                    loOriginalmarginvalue.Value = li_Originalmarginvalue.ToArray();
                     loAdditionalmarginvalue.Value = li_Additionalmarginvalue.ToArray();
-                    loDeliverymarginvalue.Value = li_Deliverymarginvalue.ToArray();
 
                     //'BIND PARAMETERS
                     loCmd.Parameters.Clear();
@@ -1330,9 +1329,9 @@ namespace spanmargin
                     loCmd.Parameters.Add(loSpanmarginvalue);
                     loCmd.Parameters.Add(loExchangemarginvalue);
                     loCmd.Parameters.Add(loCustomervarmargin);
-                    loCmd.Parameters.Add(loPremiumvalue);
+                    loCmd.Parameters.Add(loActivecontracts);
+                    loCmd.Parameters.Add(loOriginalmarginvalue);
                     loCmd.Parameters.Add(loAdditionalmarginvalue);
-                    loCmd.Parameters.Add(loDeliverymarginvalue);
                     loCmd.ExecuteNonQuery();
                 }
 
@@ -1559,14 +1558,14 @@ namespace spanmargin
                 loClientcodecol?.Dispose();
                 loDatecol?.Dispose();
                 loCustomervarmargin?.Dispose();
-                loPremiumvalue?.Dispose();
+                loActivecontracts?.Dispose();
                 
                 loFirmnumbercol = null;
                 loExchangecodecol = null;
                 loClientcodecol = null;
                 loDatecol = null;
                 loCustomervarmargin = null;
-                loPremiumvalue = null;
+                loActivecontracts = null;
 
                 // The commit comes only after every insert has succeeded. Any exception before
                 // this point leaves nothing written.
@@ -1716,10 +1715,10 @@ namespace spanmargin
                 li_Datecol?.Clear();
                 li_Spanmarginvalue?.Clear();
                 li_Exchangemarginvalue?.Clear();
-                li_Customervarmargin?.Clear();
-                li_Premiumvalue?.Clear();
+                li_Assetcategory?.Clear();
+                li_Activecontracts?.Clear();
+                li_Originalmarginvalue?.Clear();
                 li_Additionalmarginvalue?.Clear();
-                li_Deliverymarginvalue?.Clear();
                 FirmnumberColList?.Clear();
                 ExchangecodeColList?.Clear();
                 ClientcodeColList?.Clear();
@@ -1735,10 +1734,10 @@ namespace spanmargin
                 li_Datecol = null;
                 li_Spanmarginvalue = null;
                 li_Exchangemarginvalue = null;
-                li_Customervarmargin = null;
-                li_Premiumvalue = null;
+                li_Assetcategory = null;
+                li_Activecontracts = null;
+                li_Originalmarginvalue = null;
                 li_Additionalmarginvalue = null;
-                li_Deliverymarginvalue = null;
                 FirmnumberColList = null;
                 ExchangecodeColList = null;
                 ClientcodeColList = null;
@@ -1748,26 +1747,26 @@ namespace spanmargin
                 ExchangemarginvalueColList = null;
                 ExpirydateColList = null;
 
-                tnSuccess1 = true;
+                llSuccess = true;
             }
-            catch (Exception GeneratedExceptionName)
+            catch (Exception loException)
             {
                 // lnErrorline stays 0 when the stack trace carries no line information. The parse
                 // below reads the number after the last ":line", that of this method's frame.
                 int lnErrorline = 0;
-                if (Regex.IsMatch(GeneratedExceptionName.StackTrace, @":line \d+$"))
+                if (Regex.IsMatch(loException.StackTrace, @":line \d+$"))
                 {
-                    if (Regex.Match(GeneratedExceptionName.StackTrace, @":line \d+$").Index > 0)
+                    if (Regex.Match(loException.StackTrace, @":line \d+$").Index > 0)
                     {
-                        lnErrorline = Convert.ToInt32(GeneratedExceptionName.StackTrace.Substring(GeneratedExceptionName.StackTrace.LastIndexOf(":line") + 6));
+                        lnErrorline = Convert.ToInt32(loException.StackTrace.Substring(loException.StackTrace.LastIndexOf(":line") + 6));
                     }
                 }
                 // The "ER - " prefix differs from "OK", so callers using the prefix check treat
                 // the run as failed.
-                loLdcommon.gcErrormessage = "ER - " + GeneratedExceptionName.Message + Environment.NewLine + "Method Name -" + MethodBase.GetCurrentMethod().Name + "  Line No - " + lnErrorline;
+                loLdcommon.gcErrormessage = "ER - " + loException.Message + Environment.NewLine + "Method Name -" + MethodBase.GetCurrentMethod().Name + "  Line No - " + lnErrorline;
                 // The log entry includes the last SQL built and the last client processed, to
                 // locate the failing step.
-                loLdcommon.WriteToErrorLog("Calc margin scriptwise", GeneratedExceptionName.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSql + " | " + lcClientcode );
+                loLdcommon.WriteToErrorLog("Calc margin scriptwise", loException.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSql + " | " + lcClientcode );
                 if (loStreamreader != null)
                     loStreamreader.Close();
                 // Rollback is attempted only while the transaction is still attached to its
@@ -1776,7 +1775,7 @@ namespace spanmargin
                     loTran.Rollback();
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                     loLdcommon.gcConn.Close();
-                tnSuccess1 = false;
+                llSuccess = false;
             }
 
             finally
@@ -1788,7 +1787,7 @@ namespace spanmargin
                 loLdcommon.gcConn?.Dispose();
                 loLdcommon.gcConn = null;
             }
-            return tnSuccess1;
+            return llSuccess;
         }
        
 
