@@ -13,12 +13,12 @@ namespace spanmargin {
 			int tnApplyreversemargin, out System.Data.DataTable tblSpantobelevied, LdAddon.ldclasslibrary  loLdAddon, 
 			Ldmasters.ldclasslibrary loLdmasters,string tcMainFilename) {
 
-			tblSpantobelevied = null; string lcIdentificationcode = string.Empty; string lcUniqueclientcode = string.Empty; 
+			tblSpantobelevied = null; string lcSql = string.Empty; string lcUniqueclientcode = string.Empty; 
 			OracleCommand loOraclecommand;  OracleTransaction loOracletransaction = null; 
 
 			loOraclecommand = loLdcommon.gcConn.CreateCommand();
 			System.IO.StreamReader loStreamreader = null; DataTable ltblSettlementmaster; int lnSettno;
-			DataTable ltblCustodian;  int lnUsercategorycode;   DataTable ltblOldclientcodetotable; DataTable ltblNewmaster;
+			DataTable ltblCustodian;  int lnUsercategorycode;   DataTable ltblOldclientcodetotable; DataTable ltblOutstandingposition;
 
 			try {
 
@@ -50,14 +50,14 @@ namespace spanmargin {
 				if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") {
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
 					ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; loStreamreader?.Dispose(); loStreamreader = null;
-					lcIdentificationcode = null; return false;
+					lcSql = null; return false;
 				}
 
 				if (ltblSettlementmaster.Rows.Count == 0) {	//If Exchange TRADING ENDS not defined in Settlement master
 					loLdcommon.gcErrormessage = "Trading end is not defined in settlement master for exchange " + tcExchangecode.Trim() + " for date " + tdTransactiondate.ToString();
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
 					ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; loStreamreader?.Dispose(); loStreamreader = null;
-					lcIdentificationcode = null; return false;
+					lcSql = null; return false;
 				}
 
 				if (loLdcommon.checklockstatus("FO_DAILYMARGIN",tcExchangecode,tcBooktypecode,
@@ -68,7 +68,7 @@ namespace spanmargin {
 				ltblSettlementmaster = loLdAddon.getSettlementmaster(tnDatasessionid, 5, tcExchangecode, tcBooktypecode, lnSettno, tdTransactiondate, loLdcommon);
 				if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") {
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
-					ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; loStreamreader?.Dispose(); loStreamreader = null; lcIdentificationcode = null;
+					ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; loStreamreader?.Dispose(); loStreamreader = null; lcSql = null;
 					return false;
 				}
 
@@ -77,7 +77,7 @@ namespace spanmargin {
 						+ tcExchangecode.Trim() + " for trading end " + lnSettno.ToString();
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
 					ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; loStreamreader?.Dispose(); loStreamreader = null;
-					lcIdentificationcode = null; return false;
+					lcSql = null; return false;
 				}
 
 				DateTime ldCompletiondate = Convert.ToDateTime(ltblSettlementmaster.Rows[0]["COMPLETIONDATE"]);
@@ -87,7 +87,7 @@ namespace spanmargin {
 				if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") {
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
 					ltblCustodian?.Dispose(); ltblCustodian = null;
-					ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; loStreamreader?.Dispose(); loStreamreader = null; lcIdentificationcode = null;
+					ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; loStreamreader?.Dispose(); loStreamreader = null; lcSql = null;
 					return false;
 				}
 
@@ -99,72 +99,72 @@ namespace spanmargin {
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
 					ltblCustodian?.Dispose(); ltblCustodian = null; ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null;
 					ltblOldclientcodetotable?.Dispose(); ltblOldclientcodetotable = null; loStreamreader?.Dispose(); loStreamreader = null; 
-					lcIdentificationcode = null; return false;
+					lcSql = null; return false;
 				}
 
 				ltblOldclientcodetotable.PrimaryKey = new DataColumn[] { ltblOldclientcodetotable.Columns["Oldclientcode"] };
 
-				ltblNewmaster = new DataTable();
+				ltblOutstandingposition = new DataTable();
 				tranpluspos.tranposplus loNetposplus = new tranpluspos.tranposplus();
 
-				string lctransactiondateferomto = string.Empty; string lctransactiondaterange = string.Empty;
+				string lctransactiondatefromto = string.Empty; string lctransactiondaterange = string.Empty;
 				string lcsegindicator = string.Empty; string lcordertype = string.Empty;
 				string lcbuysellindicator = string.Empty; string lctradeaccounttype = string.Empty;
-				string lcuniqueclientcode = string.Empty; string lcproFerogeneric = string.Empty;
+				string lcuniqueclientcode = string.Empty; string lcprogeneric = string.Empty;
 
-				ltblNewmaster = loNetposplus.cashplusfonetoutstandingposition(7, lctransactiondateferomto, lctransactiondaterange, lcsegindicator,
+				ltblOutstandingposition = loNetposplus.cashplusfonetoutstandingposition(7, lctransactiondatefromto, lctransactiondaterange, lcsegindicator,
 						lcordertype, lcbuysellindicator, lctradeaccounttype, lcuniqueclientcode, " WHERE EXCHANGECODE='" 
 					+ (tcExchangecode ?? string.Empty).Replace("'", "''") + "' AND BOOKTYPECODE='" + (tcBooktypecode ?? string.Empty).Replace("'", "''")
 					+ "' AND SCRIPCODE>" + tnVallan.ToString() + " ", loLdcommon, 
-					lcproFerogeneric, true, false, false);
+					lcprogeneric, true, false, false);
 
 				if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") {
 					if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
 					ltblCustodian?.Dispose(); ltblCustodian = null; ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null;
 					ltblOldclientcodetotable?.Dispose(); ltblOldclientcodetotable = null; loStreamreader?.Dispose(); loStreamreader = null; 
-					ltblNewmaster?.Dispose(); ltblNewmaster = null; lcIdentificationcode = null; return false;
+					ltblOutstandingposition?.Dispose(); ltblOutstandingposition = null; lcSql = null; return false;
 				}
 
-				var laSpantogofalloutfile = new System.Collections.Generic.List<string>();
-				var laSpantogofalloutexchangecode = new System.Collections.Generic.List<string>();
-				var laSpantogofalloutscripcode = new System.Collections.Generic.List<string>();
-				var laSpantogofalloutobligationdate = new System.Collections.Generic.List<DateTime>();
-				var laSpantogofalloutamount = new System.Collections.Generic.List<double>();
-				var laSpantogofalloutsettlementnumber = new System.Collections.Generic.List<int>();
+				var laFirmnumber = new System.Collections.Generic.List<string>();
+				var laExchangecode = new System.Collections.Generic.List<string>();
+				var laCpid = new System.Collections.Generic.List<string>();
+				var laDailymargindate = new System.Collections.Generic.List<DateTime>();
+				var laInterclearingvarhold = new System.Collections.Generic.List<double>();
+				var laRecordnumber = new System.Collections.Generic.List<int>();
 
 				DataTable ltblSpantobelevied = new DataTable(); 
-				lcIdentificationcode = "Select dailymarginsessionno,recordchangeid, FIRMNUMBER,";
-				lcIdentificationcode += "case when nvl(ELR,0)>0 then VARMARGINHOLD else 0 End as spanmargin,case when nvl(ELR,0)=0 then VARMARGINHOLD else 0 End as ELM,";
-				lcIdentificationcode += "EXCHANGECODE,SCRIPCODE,SERIESCATEGORYCODE,PARTYCLASSIFICATI,";
-				lcIdentificationcode += "ORIGINALPRICE,VARMARGINHOLD,ADDMARGINHOLD,ELR,ADDSPREADAMT,TOTALAMTPAYABLE,DAILYMARGINDATE BUSINESSDATE,";
-				lcIdentificationcode += "CATEGORY,BOOKTYPECODE,CPID,RECORDNUMBER,CLEARINGEXPOSUREMARGIN";
-				lcIdentificationcode += " from DAILYMARGIN WHERE BUSINESSLINECODE IN(1,2)";
+				lcSql = "Select dailymarginsessionno,recordchangeid, FIRMNUMBER,";
+				lcSql += "case when nvl(ELR,0)>0 then VARMARGINHOLD else 0 End as spanmargin,case when nvl(ELR,0)=0 then VARMARGINHOLD else 0 End as ELM,";
+				lcSql += "EXCHANGECODE,SCRIPCODE,SERIESCATEGORYCODE,PARTYCLASSIFICATI,";
+				lcSql += "ORIGINALPRICE,VARMARGINHOLD,ADDMARGINHOLD,ELR,ADDSPREADAMT,TOTALAMTPAYABLE,DAILYMARGINDATE BUSINESSDATE,";
+				lcSql += "CATEGORY,BOOKTYPECODE,CPID,RECORDNUMBER,CLEARINGEXPOSUREMARGIN";
+				lcSql += " from DAILYMARGIN WHERE BUSINESSLINECODE IN(1,2)";
 				// "and 1=2" makes the query return no rows, so Fill only builds an empty table
 				// with the DAILYMARGIN column layout; the SELECT list fixes which columns rows
 				// added later can set.
-				lcIdentificationcode += " and 1=2";
-				lcIdentificationcode += " order by 1";
+				lcSql += " and 1=2";
+				lcSql += " order by 1";
 
-				loLdcommon.moDataadapter = new OracleDataAdapter(lcIdentificationcode, loLdcommon.gcConn);
+				loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
 				loLdcommon.moDataadapter.Fill(ltblSpantobelevied);
 
-				DataTable ltbCurrerntSettlementmargin = new DataTable();
-				lcIdentificationcode = "Select dailymarginsessionno, FIRMNUMBER,";
-				lcIdentificationcode += "EXCHANGECODE,SCRIPCODE,SERIESCATEGORYCODE,PARTYCLASSIFICATI,";
-				lcIdentificationcode += "CATEGORY,BOOKTYPECODE,CPID,RECORDNUMBER,CLEARINGEXPOSUREMARGIN";
-				lcIdentificationcode += ",ORIGINALPRICE,DAILYMARGINDATE";
-				lcIdentificationcode += ",recordchangeid";
-				lcIdentificationcode += " from DAILYMARGIN WHERE BUSINESSLINECODE IN(1,2)";
+				DataTable ltblCurrentsettlementmargin = new DataTable();
+				lcSql = "Select dailymarginsessionno, FIRMNUMBER,";
+				lcSql += "EXCHANGECODE,SCRIPCODE,SERIESCATEGORYCODE,PARTYCLASSIFICATI,";
+				lcSql += "CATEGORY,BOOKTYPECODE,CPID,RECORDNUMBER,CLEARINGEXPOSUREMARGIN";
+				lcSql += ",ORIGINALPRICE,DAILYMARGINDATE";
+				lcSql += ",recordchangeid";
+				lcSql += " from DAILYMARGIN WHERE BUSINESSLINECODE IN(1,2)";
 				// The false condition yields an empty table with the schema only; rows are added
 				// in memory and this table is never written back by the code here.
-				lcIdentificationcode += " and 1=2";
-				lcIdentificationcode += " order by 1";
+				lcSql += " and 1=2";
+				lcSql += " order by 1";
 
-				loLdcommon.moDataadapter = new OracleDataAdapter(lcIdentificationcode, loLdcommon.gcConn);
-				loLdcommon.moDataadapter.Fill(ltbCurrerntSettlementmargin);
+				loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
+				loLdcommon.moDataadapter.Fill(ltblCurrentsettlementmargin);
 
 				//Set primary key 
-				ltbCurrerntSettlementmargin.PrimaryKey = new DataColumn[] { ltbCurrerntSettlementmargin.Columns["CPID"] };
+				ltblCurrentsettlementmargin.PrimaryKey = new DataColumn[] { ltblCurrentsettlementmargin.Columns["CPID"] };
 
 				DataTable ltblExchangemarginfile = new DataTable();
 
@@ -174,17 +174,17 @@ namespace spanmargin {
 				switch (tcExchangeOperation.Trim()) {
 					case "IMPORTSPANEL":
 					case "IMPORTSPANNOMARGIN":
-						lcIdentificationcode = string.Empty;
-						lcIdentificationcode = "Select A.BUSINESSDATE, A.CLIENT, A.OUTSTANDINGPOSITION,";
-						lcIdentificationcode += " A.MARGIN, B.credittousercode UNIQUECLIENTCODE";
-						lcIdentificationcode += " from FO_SPANMARGIN_IMPORT A LEFT OUTER JOIN CUSTODIANCUSTODIANCROSSREF B ";
-						lcIdentificationcode += " ON A.POSTUSERCODE=B.USERCODE";
-						lcIdentificationcode += " where B.credittousertype=1 and A.USERTYPECODE IN(2,4)";
+						lcSql = string.Empty;
+						lcSql = "Select A.BUSINESSDATE, A.CLIENT, A.OUTSTANDINGPOSITION,";
+						lcSql += " A.MARGIN, B.credittousercode UNIQUECLIENTCODE";
+						lcSql += " from FO_SPANMARGIN_IMPORT A LEFT OUTER JOIN CUSTODIANCUSTODIANCROSSREF B ";
+						lcSql += " ON A.POSTUSERCODE=B.USERCODE";
+						lcSql += " where B.credittousertype=1 and A.USERTYPECODE IN(2,4)";
 						// Schema-only fill again: the file lines are loaded into this table, not
 						// read from FO_SPANMARGIN_IMPORT.
-						lcIdentificationcode += " and 1=2";
-						lcIdentificationcode += " order by 1";
-						loLdcommon.moDataadapter = new OracleDataAdapter(lcIdentificationcode, loLdcommon.gcConn);
+						lcSql += " and 1=2";
+						lcSql += " order by 1";
+						loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
 						loLdcommon.moDataadapter.Fill(ltblExchangemarginfile);
 						loStreamreader = File.OpenText(tcExchmarginfile); int lirecordcounter = 0; int ljimportcount = 0;
 						// Peek returns -1 at end of stream, so an empty file imports zero lines
@@ -199,10 +199,10 @@ namespace spanmargin {
 							if (lastring.Length != 4) { //Each row must have exactly 4 comma separated columns
 								loStreamreader.Close(); loLdcommon.gcErrormessage = "Error in exchange margin upload file for exchange " + tcExchangecode.Trim() + ".  Incorrect file format";
 								if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
-								ltblSpantobelevied?.Dispose(); ltblSpantobelevied = null; ltbCurrerntSettlementmargin?.Dispose(); ltbCurrerntSettlementmargin = null;
+								ltblSpantobelevied?.Dispose(); ltblSpantobelevied = null; ltblCurrentsettlementmargin?.Dispose(); ltblCurrentsettlementmargin = null;
 								ltblCustodian?.Dispose(); ltblCustodian = null; ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null;
 								ltblOldclientcodetotable?.Dispose(); ltblOldclientcodetotable = null; loStreamreader?.Dispose(); loStreamreader = null;
-								ltblNewmaster?.Dispose(); ltblNewmaster = null; lcIdentificationcode = null; return false;
+								ltblOutstandingposition?.Dispose(); ltblOutstandingposition = null; lcSql = null; return false;
 							}
 							DataRow ldrExchmarginimport = ltblExchangemarginfile.NewRow();
 							// Convert.ToDateTime uses the current culture and throws
@@ -213,18 +213,18 @@ namespace spanmargin {
 								loStreamreader.Close(); loLdcommon.gcErrormessage = "Error in exchange margin upload file for exchange " 
 									+ tcExchangecode.Trim() + ".  File has data for different date. Expecting date : " + tdTransactiondate.ToString();
 								if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
-								ltblSpantobelevied?.Dispose(); ltblSpantobelevied = null; ltbCurrerntSettlementmargin?.Dispose(); ltbCurrerntSettlementmargin = null;
+								ltblSpantobelevied?.Dispose(); ltblSpantobelevied = null; ltblCurrentsettlementmargin?.Dispose(); ltblCurrentsettlementmargin = null;
 								ltblCustodian?.Dispose(); ltblCustodian = null; ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null;
 								ltblOldclientcodetotable?.Dispose(); ltblOldclientcodetotable = null; loStreamreader?.Dispose(); loStreamreader = null;
-								ltblNewmaster?.Dispose(); ltblNewmaster = null; lcIdentificationcode = null; return false;
+								ltblOutstandingposition?.Dispose(); ltblOutstandingposition = null; lcSql = null; return false;
 							}
-							string lcDummyDouble = lastring[2];
+							string lcOutstandingposition = lastring[2];
 							ldrExchmarginimport["BUSINESSDATE"] = lastring[0]; ldrExchmarginimport["CLIENT"] = lastring[1];
-							double lnDummyout111;
+							double lnOutstandingposition;
 							// Column 2, the outstanding position, is checked as a number here;
 							// column 3 is the margin.
-							if (double.TryParse(lcDummyDouble, out lnDummyout111)) {
-								ldrExchmarginimport["OUTSTANDINGPOSITION"] = Convert.ToDouble(lcDummyDouble);
+							if (double.TryParse(lcOutstandingposition, out lnOutstandingposition)) {
+								ldrExchmarginimport["OUTSTANDINGPOSITION"] = Convert.ToDouble(lcOutstandingposition);
 							} else { loStreamreader.Close(); 
 								loLdcommon.gcErrormessage = "Error in exchange margin upload file for exchange " + tcExchangecode.Trim() + ". Error reading amount  '" + lastring[1] + "' in line";
 								if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } 
@@ -234,8 +234,8 @@ namespace spanmargin {
 							// Looks up the file's client code in the custodian master by exchange
 							// and Cpid; when found its Cpid is used, otherwise the raw client code
 							// stays as the unique client code.
-							DataRow ltblClientcode = ltblCustodian.Rows.Find(new object[] { tcExchangecode, lastring[1] });
-							if (ltblClientcode != null) { ldrExchmarginimport["UNIQUECLIENTCODE"] = ltblClientcode["Cpid"]; } else { ldrExchmarginimport["UNIQUECLIENTCODE"] = lastring[1]; }
+							DataRow ldrCustodian = ltblCustodian.Rows.Find(new object[] { tcExchangecode, lastring[1] });
+							if (ldrCustodian != null) { ldrExchmarginimport["UNIQUECLIENTCODE"] = ldrCustodian["Cpid"]; } else { ldrExchmarginimport["UNIQUECLIENTCODE"] = lastring[1]; }
 							ljimportcount++; ltblExchangemarginfile.Rows.Add(ldrExchmarginimport);
 						}
 						// Records the import stats: total lines read, lines imported, file size in
@@ -261,44 +261,44 @@ namespace spanmargin {
 					// processed.
 					lcUniqueclientcode = lcSingleClientcodetofindincustodian; //for error log
 
-					if (ltbCurrerntSettlementmargin.Rows.Find(new object[] { lcSingleClientcodetofindincustodian }) == null) {//no margin row for this client yet
+					if (ltblCurrentsettlementmargin.Rows.Find(new object[] { lcSingleClientcodetofindincustodian }) == null) {//no margin row for this client yet
 						// Clients missing from the old client table are skipped without error, so
 						// a file line can produce no margin row.
 						DataRow ldrAccountholderdetailsforclientcodenotincustodian = ltblOldclientcodetotable.Rows.Find(new object[] { lcSingleClientcodetofindincustodian });
 						if (ldrAccountholderdetailsforclientcodenotincustodian != null) {
 							//Copy data from account holder master to add the client margin row
-							DataRow ldrCustoadyinsert = ltbCurrerntSettlementmargin.NewRow();
-							ldrCustoadyinsert["EXCHANGECODE"] = tcExchangecode;
-							ldrCustoadyinsert["CPID"] = ldrAccountholderdetailsforclientcodenotincustodian["CPID"];
-							ldrCustoadyinsert["DAILYMARGINDATE"] = tdTransactiondate;
-							ldrCustoadyinsert["CLEARINGEXPOSUREMARGIN"] = ltblExchangemarginfile.Rows[ljCounter]["MARGIN"];
-							ldrCustoadyinsert["RECORDCHANGEID"] = ldrAccountholderdetailsforclientcodenotincustodian["RECORDCHANGEID"];
-							ldrCustoadyinsert["RECORDNUMBER"] = 0;
-							ltbCurrerntSettlementmargin.Rows.Add(ldrCustoadyinsert);
-							DataRow[] ltblClientcodesandsegindicatorxpositiontable = ltblNewmaster.Select("CPID='" + Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]) + "' and SEGMENTINDICATOR IN(4,8)");//4 ANd 8 are X posn
+							DataRow ldrCustodyinsert = ltblCurrentsettlementmargin.NewRow();
+							ldrCustodyinsert["EXCHANGECODE"] = tcExchangecode;
+							ldrCustodyinsert["CPID"] = ldrAccountholderdetailsforclientcodenotincustodian["CPID"];
+							ldrCustodyinsert["DAILYMARGINDATE"] = tdTransactiondate;
+							ldrCustodyinsert["CLEARINGEXPOSUREMARGIN"] = ltblExchangemarginfile.Rows[ljCounter]["MARGIN"];
+							ldrCustodyinsert["RECORDCHANGEID"] = ldrAccountholderdetailsforclientcodenotincustodian["RECORDCHANGEID"];
+							ldrCustodyinsert["RECORDNUMBER"] = 0;
+							ltblCurrentsettlementmargin.Rows.Add(ldrCustodyinsert);
+							DataRow[] laXpositionrows = ltblOutstandingposition.Select("CPID='" + Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]) + "' and SEGMENTINDICATOR IN(4,8)");//4 ANd 8 are X posn
 							// One margin row is added per matching position row, each with the
 							// client's full file margin, so a client with three positions gets
 							// three rows carrying the same amount.
-							if (ltblClientcodesandsegindicatorxpositiontable.Length > 0) { //Have any X position on the nselc table
+							if (laXpositionrows.Length > 0) { //Have any X position on the nselc table
 								double lnDummynetqty = 0.00;
-								for (int ljCounter1 = 0; ljCounter1 <= ltblClientcodesandsegindicatorxpositiontable.Length - 1; ljCounter1++) {
+								for (int ljCounter1 = 0; ljCounter1 <= laXpositionrows.Length - 1; ljCounter1++) {
 									// This total is summed but not used after the loop.
-									lnDummynetqty = lnDummynetqty + Convert.ToDouble(ltblClientcodesandsegindicatorxpositiontable[ljCounter1]["Netquantity"]);
+									lnDummynetqty = lnDummynetqty + Convert.ToDouble(laXpositionrows[ljCounter1]["Netquantity"]);
 								}
-								for (int ljCounter1 = 0; ljCounter1 <= ltblClientcodesandsegindicatorxpositiontable.Length - 1; ljCounter1++) {
+								for (int ljCounter1 = 0; ljCounter1 <= laXpositionrows.Length - 1; ljCounter1++) {
 									DataRow ldrpositiontoimport = ltblSpantobelevied.NewRow();
 									ldrpositiontoimport["FIRMNUMBER"] = loLdcommon.gcFirmnumber; ldrpositiontoimport["EXCHANGECODE"] = tcExchangecode;
 									ldrpositiontoimport["CPID"] = ldrAccountholderdetailsforclientcodenotincustodian["CPID"];
 									ldrpositiontoimport["BUSINESSDATE"] = tdTransactiondate;
 									ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"] = ltblExchangemarginfile.Rows[ljCounter]["MARGIN"];
-									ldrpositiontoimport["RECORDNUMBER"] = ltblClientcodesandsegindicatorxpositiontable[ljCounter1]["RECORDNUMBER"];
+									ldrpositiontoimport["RECORDNUMBER"] = laXpositionrows[ljCounter1]["RECORDNUMBER"];
 									ltblSpantobelevied.Rows.Add(ldrpositiontoimport);
-									laSpantogofalloutfile.Add(loLdcommon.gcFirmnumber);	
-									laSpantogofalloutexchangecode.Add(tcExchangecode);
-									laSpantogofalloutscripcode.Add(Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]));
-									laSpantogofalloutobligationdate.Add(tdTransactiondate);
-									laSpantogofalloutamount.Add(Convert.ToDouble(ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"]));
-									laSpantogofalloutsettlementnumber.Add(Convert.ToInt32(ltblClientcodesandsegindicatorxpositiontable[ljCounter1]["RECORDNUMBER"]));
+									laFirmnumber.Add(loLdcommon.gcFirmnumber);	
+									laExchangecode.Add(tcExchangecode);
+									laCpid.Add(Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]));
+									laDailymargindate.Add(tdTransactiondate);
+									laInterclearingvarhold.Add(Convert.ToDouble(ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"]));
+									laRecordnumber.Add(Convert.ToInt32(laXpositionrows[ljCounter1]["RECORDNUMBER"]));
 								}
 							} else { //Have No X position in the nselc table
 								DataRow ldrpositiontoimport = ltblSpantobelevied.NewRow();
@@ -306,11 +306,11 @@ namespace spanmargin {
 								ldrpositiontoimport["CPID"] = ldrAccountholderdetailsforclientcodenotincustodian["CPID"]; ldrpositiontoimport["BUSINESSDATE"] = tdTransactiondate;
 								ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"] = ltblExchangemarginfile.Rows[ljCounter]["MARGIN"]; ldrpositiontoimport["RECORDNUMBER"] = 0;
 								ltblSpantobelevied.Rows.Add(ldrpositiontoimport);
-								laSpantogofalloutfile.Add(loLdcommon.gcFirmnumber);	laSpantogofalloutexchangecode.Add(tcExchangecode);
-								laSpantogofalloutscripcode.Add(Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]));
-								laSpantogofalloutobligationdate.Add(tdTransactiondate);
-								laSpantogofalloutamount.Add(Convert.ToDouble(ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"]));
-								laSpantogofalloutsettlementnumber.Add(0);
+								laFirmnumber.Add(loLdcommon.gcFirmnumber);	laExchangecode.Add(tcExchangecode);
+								laCpid.Add(Convert.ToString(ldrAccountholderdetailsforclientcodenotincustodian["CPID"]));
+								laDailymargindate.Add(tdTransactiondate);
+								laInterclearingvarhold.Add(Convert.ToDouble(ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"]));
+								laRecordnumber.Add(0);
 							}
 						}
 					}
@@ -324,27 +324,27 @@ namespace spanmargin {
 						for (int ljCounter = 0; ljCounter < ltblOldclientcodetotable.Rows.Count; ljCounter++) {//check all clients in account holder party master
 							// Compared as a string, so the column value must convert to exactly
 							// "20".
-							if (Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["PARTYPROFILETYPECODE"]) == "20" && ltbCurrerntSettlementmargin.Rows.Find(new object[] { ltblOldclientcodetotable.Rows[ljCounter]["CPID"] }) == null) {
-								double lndummytoreverse = 0.00;
-								for (int ljCounter1 = 0; ljCounter1 <= ltblExchangemarginfile.Rows.Count - 1; ljCounter1++) { lndummytoreverse = lndummytoreverse + Convert.ToDouble(ltblExchangemarginfile.Rows[ljCounter1]["MARGIN"]); }//Find total amt to reverse
-								DataRow ldrmarginallocatetoccustodian = ltbCurrerntSettlementmargin.NewRow();
-								ldrmarginallocatetoccustodian["EXCHANGECODE"] = tcExchangecode;
-								ldrmarginallocatetoccustodian["CPID"] = ltblOldclientcodetotable.Rows[ljCounter]["CPID"];
-								ldrmarginallocatetoccustodian["CLEARINGEXPOSUREMARGIN"] = lndummytoreverse;
-								ldrmarginallocatetoccustodian["DAILYMARGINDATE"] = tdTransactiondate;
-								ldrmarginallocatetoccustodian["RECORDCHANGEID"] = ltblOldclientcodetotable.Rows[ljCounter]["RECORDCHANGEID"];
-								ldrmarginallocatetoccustodian["RECORDNUMBER"] = 0;
-								ltbCurrerntSettlementmargin.Rows.Add(ldrmarginallocatetoccustodian);
+							if (Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["PARTYPROFILETYPECODE"]) == "20" && ltblCurrentsettlementmargin.Rows.Find(new object[] { ltblOldclientcodetotable.Rows[ljCounter]["CPID"] }) == null) {
+								double lnTotaltoreverse = 0.00;
+								for (int ljCounter1 = 0; ljCounter1 <= ltblExchangemarginfile.Rows.Count - 1; ljCounter1++) { lnTotaltoreverse = lnTotaltoreverse + Convert.ToDouble(ltblExchangemarginfile.Rows[ljCounter1]["MARGIN"]); }//Find total amt to reverse
+								DataRow ldrmarginallocatetocustodian = ltblCurrentsettlementmargin.NewRow();
+								ldrmarginallocatetocustodian["EXCHANGECODE"] = tcExchangecode;
+								ldrmarginallocatetocustodian["CPID"] = ltblOldclientcodetotable.Rows[ljCounter]["CPID"];
+								ldrmarginallocatetocustodian["CLEARINGEXPOSUREMARGIN"] = lnTotaltoreverse;
+								ldrmarginallocatetocustodian["DAILYMARGINDATE"] = tdTransactiondate;
+								ldrmarginallocatetocustodian["RECORDCHANGEID"] = ltblOldclientcodetotable.Rows[ljCounter]["RECORDCHANGEID"];
+								ldrmarginallocatetocustodian["RECORDNUMBER"] = 0;
+								ltblCurrentsettlementmargin.Rows.Add(ldrmarginallocatetocustodian);
 								DataRow ldrpositiontoimport = ltblSpantobelevied.NewRow();
 								ldrpositiontoimport["FIRMNUMBER"] = loLdcommon.gcFirmnumber; ldrpositiontoimport["EXCHANGECODE"] = tcExchangecode;
 								ldrpositiontoimport["CPID"] = ltblOldclientcodetotable.Rows[ljCounter]["CPID"]; ldrpositiontoimport["BUSINESSDATE"] = tdTransactiondate;
-								ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"] = lndummytoreverse; ldrpositiontoimport["RECORDNUMBER"] = 0;
+								ldrpositiontoimport["CLEARINGEXPOSUREMARGIN"] = lnTotaltoreverse; ldrpositiontoimport["RECORDNUMBER"] = 0;
 								ltblSpantobelevied.Rows.Add(ldrpositiontoimport);
-								laSpantogofalloutfile.Add(loLdcommon.gcFirmnumber); laSpantogofalloutexchangecode.Add(tcExchangecode);
-								laSpantogofalloutscripcode.Add(Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["CPID"]));
-								laSpantogofalloutobligationdate.Add(tdTransactiondate);
-								laSpantogofalloutamount.Add(lndummytoreverse);
-								laSpantogofalloutsettlementnumber.Add(0);
+								laFirmnumber.Add(loLdcommon.gcFirmnumber); laExchangecode.Add(tcExchangecode);
+								laCpid.Add(Convert.ToString(ltblOldclientcodetotable.Rows[ljCounter]["CPID"]));
+								laDailymargindate.Add(tdTransactiondate);
+								laInterclearingvarhold.Add(lnTotaltoreverse);
+								laRecordnumber.Add(0);
 							}
 						}
 					}
@@ -370,44 +370,44 @@ namespace spanmargin {
 
 				// Skipped when no new client rows were built, which avoids an array bind with a
 				// count of zero.
-				if (laSpantogofalloutfile.Count > 0) {
-					lcIdentificationcode = string.Empty;
-					lcIdentificationcode = "UPDATE DAILYMARGIN SET interclearingvarhold=:tninterclearingvarhold";
-					lcIdentificationcode += " WHERE FIRMNUMBER=:tcFirmnumber AND EXCHANGECODE=:tcExchcode";
-					lcIdentificationcode += " AND CPID=:tcCpid AND DAILYMARGINDATE=:tdSettdt";
-					loOraclecommand.CommandText = lcIdentificationcode;
+				if (laFirmnumber.Count > 0) {
+					lcSql = string.Empty;
+					lcSql = "UPDATE DAILYMARGIN SET interclearingvarhold=:tninterclearingvarhold";
+					lcSql += " WHERE FIRMNUMBER=:tcFirmnumber AND EXCHANGECODE=:tcExchcode";
+					lcSql += " AND CPID=:tcCpid AND DAILYMARGINDATE=:tdSettdt";
+					loOraclecommand.CommandText = lcSql;
 					loOraclecommand.CommandType = System.Data.CommandType.Text;
 					// Bind by name because parameters are added in a different order than they
 					// appear in the SQL.
 					loOraclecommand.BindByName = true;
 					// Array binding runs the UPDATE once per list element, so every bound array
-					// must have the same length as laSpantogofalloutfile; the lists are filled
+					// must have the same length as laFirmnumber; the lists are filled
 					// together for that reason.
-					loOraclecommand.ArrayBindCount = laSpantogofalloutfile.Count;
+					loOraclecommand.ArrayBindCount = laFirmnumber.Count;
 
 					// Char parameters are fixed length, so values shorter than 10 or 4 characters
 					// are blank padded when compared with the column.
-					OracleParameter ldbloledbFirmnumberserno = new OracleParameter("tcFirmnumber", OracleDbType.Char, 10, ParameterDirection.Input);
-					OracleParameter ldbloledbExchangecode = new OracleParameter("tcExchcode", OracleDbType.Char, 4, ParameterDirection.Input);
-					OracleParameter ldbloledbTradedate = new OracleParameter("tcCpid", OracleDbType.Char, 10, ParameterDirection.Input);
-					OracleParameter ldbloledbSettlementdate = new OracleParameter("tdSettdt", OracleDbType.Date);
-					OracleParameter ldbloledbMarginRate = new OracleParameter("tninterclearingvarhold", OracleDbType.Double, 1, ParameterDirection.Input);
-					ldbloledbFirmnumberserno.Value = laSpantogofalloutfile.ToArray();
-					ldbloledbExchangecode.Value = laSpantogofalloutexchangecode.ToArray();
-					ldbloledbTradedate.Value = laSpantogofalloutscripcode.ToArray();
-					ldbloledbSettlementdate.Value = laSpantogofalloutobligationdate.ToArray();
-					ldbloledbMarginRate.Value = laSpantogofalloutamount.ToArray();
+					OracleParameter loFirmnumber = new OracleParameter("tcFirmnumber", OracleDbType.Char, 10, ParameterDirection.Input);
+					OracleParameter loExchangecode = new OracleParameter("tcExchcode", OracleDbType.Char, 4, ParameterDirection.Input);
+					OracleParameter loCpid = new OracleParameter("tcCpid", OracleDbType.Char, 10, ParameterDirection.Input);
+					OracleParameter loDailymargindate = new OracleParameter("tdSettdt", OracleDbType.Date);
+					OracleParameter loInterclearingvarhold = new OracleParameter("tninterclearingvarhold", OracleDbType.Double, 1, ParameterDirection.Input);
+					loFirmnumber.Value = laFirmnumber.ToArray();
+					loExchangecode.Value = laExchangecode.ToArray();
+					loCpid.Value = laCpid.ToArray();
+					loDailymargindate.Value = laDailymargindate.ToArray();
+					loInterclearingvarhold.Value = laInterclearingvarhold.ToArray();
 					loOraclecommand.Parameters.Clear();
-					loOraclecommand.Parameters.Add(ldbloledbFirmnumberserno);
-					loOraclecommand.Parameters.Add(ldbloledbExchangecode);
-					loOraclecommand.Parameters.Add(ldbloledbTradedate);
-					loOraclecommand.Parameters.Add(ldbloledbSettlementdate);
-					loOraclecommand.Parameters.Add(ldbloledbMarginRate);
+					loOraclecommand.Parameters.Add(loFirmnumber);
+					loOraclecommand.Parameters.Add(loExchangecode);
+					loOraclecommand.Parameters.Add(loCpid);
+					loOraclecommand.Parameters.Add(loDailymargindate);
+					loOraclecommand.Parameters.Add(loInterclearingvarhold);
 					loOraclecommand.ExecuteNonQuery();
-					ldbloledbFirmnumberserno?.Dispose(); ldbloledbExchangecode?.Dispose(); ldbloledbTradedate?.Dispose();
-					ldbloledbSettlementdate?.Dispose(); ldbloledbMarginRate?.Dispose();
-					ldbloledbFirmnumberserno = null; ldbloledbExchangecode = null; ldbloledbTradedate = null;
-					ldbloledbSettlementdate = null; ldbloledbMarginRate = null;
+					loFirmnumber?.Dispose(); loExchangecode?.Dispose(); loCpid?.Dispose();
+					loDailymargindate?.Dispose(); loInterclearingvarhold?.Dispose();
+					loFirmnumber = null; loExchangecode = null; loCpid = null;
+					loDailymargindate = null; loInterclearingvarhold = null;
 				}
 
 				#region "Supersedes requirement"
@@ -423,15 +423,15 @@ namespace spanmargin {
 
 				#endregion
 
-				laSpantogofalloutfile?.Clear(); laSpantogofalloutexchangecode?.Clear(); laSpantogofalloutscripcode?.Clear(); laSpantogofalloutobligationdate?.Clear();
-				laSpantogofalloutamount?.Clear(); laSpantogofalloutsettlementnumber?.Clear();
-				laSpantogofalloutfile = null; laSpantogofalloutexchangecode = null; laSpantogofalloutscripcode = null; laSpantogofalloutobligationdate = null;
-				laSpantogofalloutamount = null; laSpantogofalloutsettlementnumber = null;
+				laFirmnumber?.Clear(); laExchangecode?.Clear(); laCpid?.Clear(); laDailymargindate?.Clear();
+				laInterclearingvarhold?.Clear(); laRecordnumber?.Clear();
+				laFirmnumber = null; laExchangecode = null; laCpid = null; laDailymargindate = null;
+				laInterclearingvarhold = null; laRecordnumber = null;
 
-				ltblSpantobelevied?.Dispose(); ltblSpantobelevied = null; ltbCurrerntSettlementmargin?.Dispose(); ltbCurrerntSettlementmargin = null;
+				ltblSpantobelevied?.Dispose(); ltblSpantobelevied = null; ltblCurrentsettlementmargin?.Dispose(); ltblCurrentsettlementmargin = null;
 
 				ltblCustodian?.Dispose(); ltblCustodian = null; ltblSettlementmaster?.Dispose(); ltblSettlementmaster = null; ltblOldclientcodetotable?.Dispose(); ltblOldclientcodetotable = null; loStreamreader?.Dispose(); loStreamreader = null;
-				ltblNewmaster?.Dispose(); ltblNewmaster = null; lcIdentificationcode = null;
+				ltblOutstandingposition?.Dispose(); ltblOutstandingposition = null; lcSql = null;
 
 				if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
 				return true;
@@ -445,7 +445,7 @@ namespace spanmargin {
 				}
 				loLdcommon.gcErrormessage = "Error : " + loException.Message + System.Environment.NewLine + "Module Name : " + System.Reflection.MethodBase.GetCurrentMethod().Name + "    Line : " + lnLinenumber.ToString();
 				// The last SQL text and client code are logged to show how far the import got.
-				loLdcommon.WriteToErrorLog("FO_SPANMARGIN",loException.StackTrace, loLdcommon.gcErrormessage,loLdcommon.gcFirmnumber,loLdcommon.gcUserid, lcIdentificationcode + " : " + lcUniqueclientcode);
+				loLdcommon.WriteToErrorLog("FO_SPANMARGIN",loException.StackTrace, loLdcommon.gcErrormessage,loLdcommon.gcFirmnumber,loLdcommon.gcUserid, lcSql + " : " + lcUniqueclientcode);
 				if (loStreamreader != null) { loStreamreader.Close(); } loStreamreader?.Dispose(); loStreamreader = null;
 				// A transaction that was already committed was set to null, so rollback only runs
 				// for one still open.
