@@ -17,7 +17,7 @@ namespace spanmargin
         /// </summary>
         string getexchangemargin(DateTime Bizdate, ldclasslibrary oBusinesslayer)
         {
-            string COlexchangemargin = string.Empty;
+            string lcExchangemargin = string.Empty;
             try
             {
                 if (oBusinesslayer.gcConn.State != ConnectionState.Open)
@@ -66,7 +66,7 @@ namespace spanmargin
                 if (oBusinesslayer.gcConn.State == ConnectionState.Open)
                     oBusinesslayer.gcConn.Close();
 
-                oBusinesslayer.WriteToErrorLog(clsutil.getmessage(267380) + MethodBase.GetCurrentMethod().Name, ex.StackTrace, oBusinesslayer.gcErrormessage, oBusinesslayer.gcFirmnumber, oBusinesslayer.gcUserid + oBusinesslayer.gcLoginipaddress, COlexchangemargin);
+                oBusinesslayer.WriteToErrorLog(clsutil.getmessage(267380) + MethodBase.GetCurrentMethod().Name, ex.StackTrace, oBusinesslayer.gcErrormessage, oBusinesslayer.gcFirmnumber, oBusinesslayer.gcUserid + oBusinesslayer.gcLoginipaddress, lcExchangemargin);
                 return null;
             }
         }

@@ -28,7 +28,7 @@ namespace spanmargin
                     , lcVouchernumber = string.Empty, lcVouchertype = string.Empty
                     , lcOriginalvouchertype = string.Empty;
 
-            DataTable loDatatable = null, loDatatable1 = null;
+            DataTable loDatatable = null, loFirmseries = null;
             StreamWriter loSw = null;
 
             int lnCount;
@@ -116,14 +116,14 @@ namespace spanmargin
                     
                 }
 
-                loDatatable.TableName = "ConsolidatedExcahge";
+                loDatatable.TableName = "ConsolidatedExchange";
 
-                loDatatable1 = new DataTable();
+                loFirmseries = new DataTable();
                 loSw = null;
 
                 // Filename along with the path created as per given name
                 lcPath = lcFilepath + "\\" + DateTime.Now.ToString("ddMMMyyyyHHmmss") + ".txt";
-                loSw = new StreamWriter(@lcPath);
+                loSw = new StreamWriter(lcPath);
 
                 lcVouchertype = string.Empty;
                 lcOriginalvouchertype = string.Empty;
@@ -140,7 +140,7 @@ namespace spanmargin
                     {
                         // The lookup table is reused for every row, so it is cleared before each
                         // fill to keep Rows[0] the current result.
-                        loDatatable1.Clear();
+                        loFirmseries.Clear();
                         lcQuery = "SELECT CAST(TO_NUMBER(VOUCHERSERIAL,'9999999',";
                         lcQuery = lcQuery + "'NLS_NUMERIC_CHARACTERS=''.''') AS CHAR(7)) AS VOUCHERNUMBER " +
                             " FROM ACCOUNTSFIRMSERIES WHERE FIRMNUMBER = :FIRMNUMBER" +
@@ -155,11 +155,11 @@ namespace spanmargin
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("YEARMONTH", loLdcommon.gcFinancialyear));
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SERIESCODE", tcSeriescode));
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SERIESTAG", tcSeriestag));
-                        loLdcommon.moDataadapter.Fill(loDatatable1);
+                        loLdcommon.moDataadapter.Fill(loFirmseries);
                         // No matching series row means the firm, year, series code or tag are
                         // wrong; the partly written output file is closed and left on disk, and
                         // tcOutputfile stays null.
-                        if (loDatatable1.Rows.Count == 0)
+                        if (loFirmseries.Rows.Count == 0)
                         {
                             if (loSw != null)
                                 loSw.Close();
@@ -170,8 +170,8 @@ namespace spanmargin
 
                             loSw?.Dispose();
                             loSw = null;
-                            loDatatable1?.Dispose();
-                            loDatatable1 = null;
+                            loFirmseries?.Dispose();
+                            loFirmseries = null;
                             loDatatable?.Dispose();
                             loDatatable = null;
                             return false;
@@ -181,7 +181,7 @@ namespace spanmargin
                         // less; e.g. VOUCHERSERIAL 0000125 gives 124, written as the series code
                         // padded to 5 characters plus "0000124". Nothing here advances the serial,
                         // so the journal and reversal vouchers read the same value.
-                        lcVouchernumber = Convert.ToString(Convert.ToInt32(loDatatable1.Rows[0]["VOUCHERNUMBER"]) - 1).Trim();
+                        lcVouchernumber = Convert.ToString(Convert.ToInt32(loFirmseries.Rows[0]["VOUCHERNUMBER"]) - 1).Trim();
                         lcVouchernumber = tcSeriescode.PadRight(5, ' ') + lcVouchernumber.PadLeft(7, '0');
                         lcOriginalvouchertype = Convert.ToString(loDatatable.Rows[lnRow]["ORIGINALVOUCHERTYPE"]);
                         lcVouchertype = Convert.ToString(loDatatable.Rows[lnRow]["VOUCHERTYPE"]);
@@ -196,7 +196,7 @@ namespace spanmargin
                         loSw.WriteLine(lcVouchernumber + "^" + tdJournaldate.ToString("dd/MMM/yyyy") + "^" + tcExchcode + "^" + lcVouchertype + "^" + tcSpecialjv + "^" + tcOffsetaccount + "^" + Math.Round(Convert.ToDouble(loDatatable.Rows[lnRow]["BALANCEAMOUNT"]), 2) + "^" + "!" + "^" + tcNarrationline1 + "^" +
                             tcNarrationline2 + "^" + tcNarrationline3 + "^" + tcNarrationline4 + "^" + "*" + "^" + lnCount + "^");
 
-                        loDatatable1.Clear();
+                        loFirmseries.Clear();
                         lcQuery = "SELECT CAST(TO_NUMBER(VOUCHERSERIAL,'9999999',";
                         lcQuery = lcQuery + "'NLS_NUMERIC_CHARACTERS=''.''') AS CHAR(7)) AS VOUCHERNUMBER " +
                             " FROM ACCOUNTSFIRMSERIES WHERE FIRMNUMBER = :FIRMNUMBER" +
@@ -211,8 +211,8 @@ namespace spanmargin
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("YEARMONTH", loLdcommon.gcFinancialyear));
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SERIESCODE", tcSeriescode));
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("SERIESTAG", tcSeriestag));
-                        loLdcommon.moDataadapter.Fill(loDatatable1);
-                        if (loDatatable1.Rows.Count == 0)
+                        loLdcommon.moDataadapter.Fill(loFirmseries);
+                        if (loFirmseries.Rows.Count == 0)
                         {
                             if (loSw != null)
                                 loSw.Close();
@@ -223,8 +223,8 @@ namespace spanmargin
 
                             loSw?.Dispose();
                             loSw = null;
-                            loDatatable1?.Dispose();
-                            loDatatable1 = null;
+                            loFirmseries?.Dispose();
+                            loFirmseries = null;
                             loDatatable?.Dispose();
                             loDatatable = null;
                             return false;
@@ -234,7 +234,7 @@ namespace spanmargin
                         // The serial is read again for the reversal voucher; since this method
                         // never updates ACCOUNTSFIRMSERIES, the result matches the journal voucher
                         // number unless something else changed the row between the two reads.
-                        lcVouchernumber = Convert.ToString(Convert.ToInt32(loDatatable1.Rows[0]["VOUCHERNUMBER"]) - 1).Trim();
+                        lcVouchernumber = Convert.ToString(Convert.ToInt32(loFirmseries.Rows[0]["VOUCHERNUMBER"]) - 1).Trim();
                         lcVouchernumber = tcSeriescode.PadRight(5, ' ') + lcVouchernumber.PadLeft(7, '0');
                         // Reversal line for the original account, dated on the reversal date. The
                         // "!" marker moves here, the opposite of the journal pair, which swaps the
@@ -252,8 +252,8 @@ namespace spanmargin
                     loSw.Close();
                 loSw?.Dispose();
                 loSw = null;
-                loDatatable1?.Dispose();
-                loDatatable1 = null;
+                loFirmseries?.Dispose();
+                loFirmseries = null;
 
                 // For displaying the filename where data has found, for further rferences
                 tcOutputfile = lcPath;
