@@ -100,7 +100,7 @@ namespace spanmargin
             List<string> li_Exchangecodecol2=new List<string>();
             List<string> li_Clientcodecol2=new List<string>();
             List<DateTime> li_Datecol2=new List<DateTime>();
-            List<double> li_Spanmarginvalue2=new List<double>();
+            List<double> li_Benefitmarginvalue2=new List<double>();
             List<int> li_Customervarmargin2=new List<int>();
 
             List<string> FirmnumberColList40=new List<string>();
@@ -274,8 +274,8 @@ namespace spanmargin
                 ////Reading Custodian Master - Start
                 curCustodianmaster = new DataTable();
 
-                int lnOption = 1;
-                curCustodianmaster = loLdmasters.getCustodianmaster(lnOption, tnDatasessionid, "", "", "", loLdcommon);
+                int lnUsercategorycode = 1;
+                curCustodianmaster = loLdmasters.getCustodianmaster(lnUsercategorycode, tnDatasessionid, "", "", "", loLdcommon);
 
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
@@ -489,8 +489,8 @@ namespace spanmargin
                             loNClientScripRow["ASSETCATEGORY"] = 0;
                             curClientscripspantobelevied.Rows.Add(loNClientScripRow);
 
-                            var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loClientrow["CLICODE"]) + "'");
-                            if (loNewRows.Length != 0)
+                            var loPositionrows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loClientrow["CLICODE"]) + "'");
+                            if (loPositionrows.Length != 0)
                             {
                                 // The total net quantity is the divisor that spreads the client's
                                 // margin across positions in proportion to each position's
@@ -499,12 +499,12 @@ namespace spanmargin
 
                                 // //'finding total net position
 
-                                for (int il = 0; il <= loNewRows.Length - 1; il++)
+                                for (int il = 0; il <= loPositionrows.Length - 1; il++)
                                 {
-                                    Totalnpltradeqty += Convert.ToDouble(loNewRows[il]["NPLTRADEQTY"]);
+                                    Totalnpltradeqty += Convert.ToDouble(loPositionrows[il]["NPLTRADEQTY"]);
                                 }
 
-                                for (int ik = 0; ik <= loNewRows.Length - 1; ik++)
+                                for (int ik = 0; ik <= loPositionrows.Length - 1; ik++)
                                 {
 
                                     var loNewClientSpanRow = curSpantobelevied.NewRow();
@@ -517,18 +517,18 @@ namespace spanmargin
                                     // 30 and 70, the shares are 330 and 770. A total of 0 divides
                                     // by 1 instead, so every position then receives margin × its
                                     // own qty.
-                                    loNewClientSpanRow["MARGIN_VALUE"] = (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loClientrow["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0)) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1);
+                                    loNewClientSpanRow["MARGIN_VALUE"] = (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) + ((Convert.ToString(loClientrow["SBMCODE"]) == "1") ? (Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * tnExtramargin / 100) : 0)) * Convert.ToDouble(loPositionrows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1);
                                     // The exchange margin is spread only when SBMCODE is "1" and
                                     // MARGIN_VAR is non-zero. It uses the absolute value, so a
                                     // negative file value still produces a positive charge.
-                                    loNewClientSpanRow["MARGIN_VAR"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1) : 0;
-                                    loNewClientSpanRow["ASSETCATEGORY"] = loNewRows[ik]["ASSETCATEGORY"];
+                                    loNewClientSpanRow["MARGIN_VAR"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loPositionrows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1) : 0;
+                                    loNewClientSpanRow["ASSETCATEGORY"] = loPositionrows[ik]["ASSETCATEGORY"];
                                     loNewClientSpanRow["ACTIVECONTRACTS"] = 0;
                                     // MARGIN_ORIGINAL holds the SPAN share without the
                                     // extra-margin percentage, kept for comparison with
                                     // MARGIN_VALUE.
-                                    loNewClientSpanRow["MARGIN_ORIGINAL"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1);
-                                    loNewClientSpanRow["MARGIN_ADDITIONAL"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1) : 0;
+                                    loNewClientSpanRow["MARGIN_ORIGINAL"] = Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VALUE"]) * Convert.ToDouble(loPositionrows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1);
+                                    loNewClientSpanRow["MARGIN_ADDITIONAL"] = (Convert.ToString(loClientrow["SBMCODE"]) == "1" && Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"]) != 0) ? Math.Abs(Convert.ToDouble(curClientspansfile.Rows[lnLoop]["MARGIN_VAR"])) * Convert.ToDouble(loPositionrows[ik]["NPLTRADEQTY"]) / ((Totalnpltradeqty != 0) ? Totalnpltradeqty : 1) : 0;
                                     curSpantobelevied.Rows.Add(loNewClientSpanRow);
                                     // Every li_ list gains exactly one element per row added here.
                                     // The array bind later needs every list at the same length.
@@ -540,7 +540,7 @@ namespace spanmargin
                                     li_Exchangemarginvalue.Add(Convert.ToDouble(loNewClientSpanRow["MARGIN_VAR"]));
                                     // li_Assetcategory is bound to the customer VAR margin
                                     // parameter further down.
-                                    li_Assetcategory.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
+                                    li_Assetcategory.Add(Convert.ToInt32(loPositionrows[ik]["ASSETCATEGORY"]));
                                     // ACTIVECONTRACTS was just set to 0, so every value
                                     // bound from this list is 0.
                                     li_Activecontracts.Add(Convert.ToDouble(loNewClientSpanRow["ACTIVECONTRACTS"]));
@@ -788,7 +788,7 @@ namespace spanmargin
                 li_Exchangecodecol2 = new List<string>();
                 li_Clientcodecol2 = new List<string>();
                 li_Datecol2 = new List<DateTime>();
-                li_Spanmarginvalue2 = new List<double>();
+                li_Benefitmarginvalue2 = new List<double>();
                 li_Customervarmargin2 = new List<int>();
 
                 loCmd.CommandType = CommandType.Text;
@@ -941,7 +941,7 @@ namespace spanmargin
                                         li_Exchangecodecol2.Add(tcExchangecode);
                                         li_Clientcodecol2.Add(Convert.ToString(curClientscripspantobelevied.Rows[lnLoop3]["CLICODE"]));
                                         li_Datecol2.Add(tdTransactiondate);
-                                        li_Spanmarginvalue2.Add(trueAdjustedbenmargin);
+                                        li_Benefitmarginvalue2.Add(trueAdjustedbenmargin);
                                         li_Customervarmargin2.Add(0);
                                         // The uncapped benefit is subtracted. A benefit of 8000
                                         // against 5000 leaves -3000, so the check below posts
@@ -956,16 +956,16 @@ namespace spanmargin
                             // client fully covered by benefit gets none.
                             if (Checkingtotalmargin > 0)
                             {
-                                var loNewRows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loClientrow["CLICODE"]) + "'");
-                                if (loNewRows.Length != 0)
+                                var loPositionrows = tmpclfilepositiontable.Select("CLICODE='" + Convert.ToString(loClientrow["CLICODE"]) + "'");
+                                if (loPositionrows.Length != 0)
                                 {
                                     double Totalnpltradeqty = 0;
-                                    for (int il = 0; il <= loNewRows.Length - 1; il++)
+                                    for (int il = 0; il <= loPositionrows.Length - 1; il++)
                                     {
-                                        Totalnpltradeqty += Convert.ToDouble(loNewRows[il]["NPLTRADEQTY"]);
+                                        Totalnpltradeqty += Convert.ToDouble(loPositionrows[il]["NPLTRADEQTY"]);
                                     }
 
-                                    for (int ik = 0; ik <= loNewRows.Length - 1; ik++)
+                                    for (int ik = 0; ik <= loPositionrows.Length - 1; ik++)
                                     {
                                         double tmpNumber = 0;
                                         if (Totalnpltradeqty != 0)
@@ -973,7 +973,7 @@ namespace spanmargin
                                             // The remainder is split by net quantity in the same
                                             // way as the SPAN share. A total of 0 gives every
                                             // position the whole remainder.
-                                            tmpNumber = Checkingtotalmargin * Convert.ToDouble(loNewRows[ik]["NPLTRADEQTY"]) / Totalnpltradeqty;
+                                            tmpNumber = Checkingtotalmargin * Convert.ToDouble(loPositionrows[ik]["NPLTRADEQTY"]) / Totalnpltradeqty;
                                         }
                                         else
                                         {
@@ -1048,7 +1048,7 @@ namespace spanmargin
                                                 SegmentcodeColList40.Add("");
                                                 SeriescodeColList40.Add("");
                                                 ClientgroupColList40.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
-                                                AssetcategoryColList40.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
+                                                AssetcategoryColList40.Add(Convert.ToInt32(loPositionrows[ik]["ASSETCATEGORY"]));
                                                 // The residue is positive in one list and negated in
                                                 // its pair, so the two postings sum to zero on the
                                                 // residue.
@@ -1069,7 +1069,7 @@ namespace spanmargin
                                                 SegmentcodeColList41.Add("");
                                                 SeriescodeColList41.Add("");
                                                 ClientgroupColList41.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
-                                                AssetcategoryColList41.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
+                                                AssetcategoryColList41.Add(Convert.ToInt32(loPositionrows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList41.Add(emargin * -1);
                                             }
                                             else
@@ -1090,7 +1090,7 @@ namespace spanmargin
                                                 SegmentcodeColList41.Add("");
                                                 SeriescodeColList41.Add("");
                                                 ClientgroupColList41.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
-                                                AssetcategoryColList41.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
+                                                AssetcategoryColList41.Add(Convert.ToInt32(loPositionrows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList41.Add(emargin);
                                                 FirmnumberColList40.Add(loLdcommon.gcFirmnumber);
                                                 MarginspanpercentageColList40.Add(Convert.ToDouble(tmpCollmarginrate.Rows[0]["MARGINSPANPERCENTAGE"]));
@@ -1108,7 +1108,7 @@ namespace spanmargin
                                                 SegmentcodeColList40.Add("");
                                                 SeriescodeColList40.Add("");
                                                 ClientgroupColList40.Add(Convert.ToString(loClientrow["CLIENTGROUP"]));
-                                                AssetcategoryColList40.Add(Convert.ToInt32(loNewRows[ik]["ASSETCATEGORY"]));
+                                                AssetcategoryColList40.Add(Convert.ToInt32(loPositionrows[ik]["ASSETCATEGORY"]));
                                                 ExcessmarginColList40.Add(emargin * -1);
                                             }
                                         }
@@ -1258,7 +1258,7 @@ namespace spanmargin
                     lcSql = string.Empty;
                     lcSql += "INSERT INTO SPANMARGIN.BENEFITMARGIN (FIRMNUMBER,CLICODE,CALCDATE,BENEFITMARGIN,CUSTOMERVARMARGIN,EXCHANGECODE)";
                     lcSql += " VALUES (:li_Firmnumbercol,:li_Clientcodecol,:li_Datecol,";
-                    lcSql += ":li_Spanmarginvalue2,:li_Customervarmargin,";
+                    lcSql += ":li_Benefitmarginvalue2,:li_Customervarmargin,";
                     lcSql = lcSql + "'" + (tcExchangecode ?? string.Empty).Replace("'", "''") + "')";
 
                     loCmd.CommandText = lcSql;
@@ -1267,14 +1267,14 @@ namespace spanmargin
                     // Convert.ToInt16 throws OverflowException above 32767 rows, which rolls back
                     // the whole run. Every bound array must have exactly this length.
                     loCmd.ArrayBindCount = Convert.ToInt16(li_Firmnumbercol2.Count);
-                    OracleParameter lo_Spanmarginvalue2 = new OracleParameter("li_Spanmarginvalue2", OracleDbType.Double, 1, ParameterDirection.Input);
+                    OracleParameter loBenefitmarginvalue2 = new OracleParameter("li_Benefitmarginvalue2", OracleDbType.Double, 1, ParameterDirection.Input);
 
                     // loExchangecodecol is not assigned or bound in this insert, so the exchange
                     // code reaches the statement only as spliced text.
                     loFirmnumbercol.Value = li_Firmnumbercol2.ToArray();
                     loClientcodecol.Value = li_Clientcodecol2.ToArray();
                     loDatecol.Value = li_Datecol2.ToArray();
-                    lo_Spanmarginvalue2.Value = li_Spanmarginvalue2.ToArray();
+                    loBenefitmarginvalue2.Value = li_Benefitmarginvalue2.ToArray();
                     loCustomervarmargin.Value = li_Customervarmargin2.ToArray();
 
                     //'BIND PARAMETERS
@@ -1282,7 +1282,7 @@ namespace spanmargin
                     loCmd.Parameters.Add(loFirmnumbercol);
                     loCmd.Parameters.Add(loClientcodecol);
                     loCmd.Parameters.Add(loDatecol);
-                    loCmd.Parameters.Add(lo_Spanmarginvalue2);
+                    loCmd.Parameters.Add(loBenefitmarginvalue2);
                     loCmd.Parameters.Add(loCustomervarmargin);
                     loCmd.ExecuteNonQuery();
                 }
@@ -1699,14 +1699,14 @@ namespace spanmargin
                 li_Exchangecodecol2?.Clear();
                 li_Clientcodecol2?.Clear();
                 li_Datecol2?.Clear();
-                li_Spanmarginvalue2?.Clear();
+                li_Benefitmarginvalue2?.Clear();
                 li_Customervarmargin2?.Clear();
 
                 li_Firmnumbercol2 = null;
                 li_Exchangecodecol2 = null;
                 li_Clientcodecol2 = null;
                 li_Datecol2 = null;
-                li_Spanmarginvalue2 = null;
+                li_Benefitmarginvalue2 = null;
                 li_Customervarmargin2 = null;
 
                 li_Firmnumbercol?.Clear();
