@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the Oracle server: starts a private PostgreSQL 15 cluster on 127.0.0.1 (as user postgres when run
-# as root; again when it already runs), makes the spanmargin database afresh, loads the Oracle built-ins of
-# stubs/Oracle.ManagedDataAccess/oracle.sql and db/schema.sql, and prints the connection string.
+# as root; when it takes no connections, after waiting out a shutdown of a registered one), makes the spanmargin
+# database afresh, loads the Oracle built-ins of stubs/Oracle.ManagedDataAccess/oracle.sql and db/schema.sql, and
+# prints the connection string.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 data=${SPANMARGIN_PGDATA:-/tmp/spanmargin-pgdata}
@@ -14,7 +15,8 @@ if [ ! -s "$data/PG_VERSION" ]; then
     [ "$(id -u)" = 0 ] && chown postgres "$data"
     as_postgres initdb -D "$data" -U postgres -A trust >/dev/null
 fi
-if ! as_postgres pg_ctl -D "$data" status >/dev/null 2>&1; then
+if ! pg_isready -q -h 127.0.0.1 -p "$port"; then
+    as_postgres pg_ctl -D "$data" -m fast -w stop >/dev/null 2>&1 || true
     as_postgres pg_ctl -D "$data" -o "-h 127.0.0.1 -p $port -k /tmp" -l "$data/server.log" -w start >/dev/null
 fi
 export PGOPTIONS="-c client_min_messages=warning"
